@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Pelretia.Telemetry;
+
+public partial class App : Application
+{
+}

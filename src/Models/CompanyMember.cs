@@ -1,0 +1,21 @@
+using System.Text.Json.Serialization;
+
+namespace Pelretia.Telemetry.Models;
+
+/// <summary>
+/// The signed-in user as the auth endpoints return it.
+/// </summary>
+public sealed record ApiUser(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("email")] string? Email,
+    [property: JsonPropertyName("displayName")] string? DisplayName);
+
+/// <summary>
+/// One membership of a company; Roles is always an array, possibly empty.
+/// </summary>
+public sealed record CompanyMember(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("status")] string Status,
+    [property: JsonPropertyName("joinedAt")] DateTimeOffset? JoinedAt,
+    [property: JsonPropertyName("user")] CompanyMemberUser User,
+    [property: JsonPropertyName("roles")] IReadOnlyList<CompanyMemberRole> Roles);

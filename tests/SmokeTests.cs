@@ -1,0 +1,7 @@
+namespace Pelretia.Telemetry.Tests;
+
+public class SmokeTests
+{
+    [Fact]
+    public void Builds() => Assert.True(true);
+}
