@@ -1,7 +1,0 @@
-namespace Pelretia.Telemetry.Tests;
-
-public class SmokeTests
-{
-    [Fact]
-    public void Builds() => Assert.True(true);
-}

@@ -1,0 +1,78 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using Pelretia.Telemetry.Services;
+
+namespace Pelretia.Telemetry.Tests;
+
+/// <summary>
+/// Answers the API client's requests from a route table keyed "METHOD path?query" and records
+/// every request as "METHOD path?query" followed by its JSON body, if any.
+/// </summary>
+public sealed class FakeApi : HttpMessageHandler
+{
+    public static readonly JsonSerializerOptions Web = new(JsonSerializerDefaults.Web);
+    readonly Dictionary<string, Func<string?, object?>> _routes = new(StringComparer.Ordinal);
+
+    public List<string> Requests { get; } = [];
+
+    public FakeApi On(string route, object? response) => On(route, _ => response);
+
+    public FakeApi On(string route, Func<string?, object?> respond)
+    {
+        _routes[route] = respond;
+        return this;
+    }
+
+    protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+    {
+        var key = $"{request.Method} {request.RequestUri!.PathAndQuery.TrimStart('/')}";
+        var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
+        lock (Requests) Requests.Add(body is null ? key : $"{key} {body}");
+        if (!_routes.TryGetValue(key, out var respond))
+            return Json(HttpStatusCode.NotFound, new { error = new { message = $"Keine Route: {key}", code = "NOT_FOUND" } });
+        return respond(body) switch
+        {
+            HttpResponseMessage response => response,
+            var result => Json(HttpStatusCode.OK, result ?? new { })
+        };
+    }
+
+    public static HttpResponseMessage Json(HttpStatusCode status, object body) =>
+        new(status) { Content = JsonContent.Create(body, body.GetType(), options: Web) };
+}
+
+/// <summary>
+/// A temporary data directory with the program's real settings and session stores.
+/// </summary>
+public sealed class TestData : IDisposable
+{
+    public string Directory { get; } = Path.Combine(Path.GetTempPath(), "pelretia-tests-" + Guid.NewGuid().ToString("N"));
+
+    public TestData() => System.IO.Directory.CreateDirectory(Directory);
+
+    public string PathOf(string name) => Path.Combine(Directory, name);
+
+    public async Task<AppSettingsStore> SettingsAsync()
+    {
+        var settings = new AppSettingsStore(PathOf("settings.json"));
+        await settings.UpdateAsync(current => current with { ApiBaseUrl = "http://api.test/" });
+        return settings;
+    }
+
+    public AuthSessionStore Sessions() => new(new SecureTokenStore(PathOf("session.bin")));
+
+    /// <summary>A client signed in as usr_1 through the real login path.</summary>
+    public async Task<DesktopApiClient> SignedInClientAsync(FakeApi api)
+    {
+        api.On("POST auth/desktop/login", new { accessToken = "access-1", refreshToken = "refresh-1", csrfToken = "csrf-1", user = new { id = "usr_1", displayName = "Max Fahrer" } });
+        var client = new DesktopApiClient(await SettingsAsync(), Sessions(), api);
+        await client.LoginAsync("max@example.com", "sicheres-passwort");
+        return client;
+    }
+
+    public void Dispose()
+    {
+        try { System.IO.Directory.Delete(Directory, recursive: true); } catch (IOException) { }
+    }
+}
