@@ -1,9 +1,12 @@
+using System.Net;
 using Pelretia.Telemetry.Services;
 
 namespace Pelretia.Telemetry.Tests;
 
 public class AuthTests
 {
+    static object Tokens(int n) => new { accessToken = $"access-{n}", refreshToken = $"refresh-{n}", csrfToken = $"csrf-{n}", user = new { id = "usr_1", displayName = "Max Fahrer" } };
+
     [Fact]
     public async Task SignInStoresTheSessionAndSendsTheBearer()
     {
@@ -15,5 +18,72 @@ public class AuthTests
 
         Assert.Equal("usr_1", client.User!.Id);
         Assert.Equal("access-1", (await data.Sessions().ReadAsync())!.AccessToken);
+    }
+
+    [Fact]
+    public async Task A401RefreshesOnceRetriesAndPersistsTheNewTokens()
+    {
+        using var data = new TestData();
+        var calls = 0;
+        var api = new FakeApi()
+            .On("GET companies", _ => ++calls == 1 ? FakeApi.Json(HttpStatusCode.Unauthorized, new { error = new { message = "abgelaufen" } }) : Array.Empty<object>())
+            .On("POST auth/desktop/refresh", Tokens(2));
+        var client = await data.SignedInClientAsync(api);
+
+        await client.GetAsync<object[]>("companies");
+
+        Assert.Contains("POST auth/desktop/refresh {\"refreshToken\":\"refresh-1\",\"csrfToken\":\"csrf-1\"}", api.Requests);
+        Assert.Equal(2, calls);
+        Assert.Equal("refresh-2", (await data.Sessions().ReadAsync())!.RefreshToken);
+    }
+
+    [Fact]
+    public async Task AFailedRefreshDropsTheSessionEverywhere()
+    {
+        using var data = new TestData();
+        var api = new FakeApi().On("GET companies", FakeApi.Json(HttpStatusCode.Unauthorized, new { error = new { message = "abgelaufen" } }));
+        var client = await data.SignedInClientAsync(api);
+
+        var error = await Assert.ThrowsAsync<DesktopApiException>(() => client.GetAsync<object[]>("companies"));
+
+        Assert.Equal("SESSION_EXPIRED", error.Code);
+        Assert.False(client.IsAuthenticated);
+        Assert.Null(await data.Sessions().ReadAsync());
+    }
+
+    [Fact]
+    public async Task SignOutClearsLocallyAndRevokesTheRefreshToken()
+    {
+        using var data = new TestData();
+        var api = new FakeApi().On("POST auth/desktop/logout", new { });
+        var client = await data.SignedInClientAsync(api);
+
+        await client.LogoutAsync();
+
+        Assert.False(client.IsAuthenticated);
+        Assert.Null(await data.Sessions().ReadAsync());
+        Assert.Contains("POST auth/desktop/logout {\"refreshToken\":\"refresh-1\"}", api.Requests);
+    }
+
+    [Fact]
+    public async Task AStoredSessionIsRestoredOnlyThroughARefresh()
+    {
+        using var data = new TestData();
+        await data.SignedInClientAsync(new FakeApi());
+        var api = new FakeApi().On("POST auth/desktop/refresh", Tokens(3));
+        var restarted = new DesktopApiClient(await data.SettingsAsync(), data.Sessions(), api);
+
+        Assert.True(await restarted.RestoreAsync());
+        Assert.Equal("Max Fahrer", restarted.User!.DisplayName);
+        Assert.Equal("access-3", (await data.Sessions().ReadAsync())!.AccessToken);
+    }
+
+    [Fact]
+    public async Task ATokenFileFromAnotherUserIsUnreadable()
+    {
+        using var data = new TestData();
+        await File.WriteAllBytesAsync(data.PathOf("session.bin"), new byte[64]);
+
+        await Assert.ThrowsAnyAsync<System.Security.Cryptography.CryptographicException>(() => data.Sessions().ReadAsync());
     }
 }
