@@ -13,4 +13,15 @@ public sealed record ApplicationListItem(
     [property: JsonPropertyName("rating")]       int?            Rating,
     [property: JsonPropertyName("submittedAt")]  DateTimeOffset? SubmittedAt,
     [property: JsonPropertyName("createdAt")]    DateTimeOffset  CreatedAt,
-    [property: JsonPropertyName("applicant")]    ApplicationApplicant Applicant);
+    [property: JsonPropertyName("applicant")]    ApplicationApplicant Applicant)
+{
+    // Unknown status codes are shown as they are.
+    public string StatusLabel => Status switch
+    {
+        "SUBMITTED" => "Eingereicht",
+        "ACCEPTED" => "Angenommen",
+        "REJECTED" => "Abgelehnt",
+        "WITHDRAWN" => "Zurückgezogen",
+        _ => Status
+    };
+}

@@ -18,4 +18,16 @@ public sealed record CompanyMember(
     [property: JsonPropertyName("status")] string Status,
     [property: JsonPropertyName("joinedAt")] DateTimeOffset? JoinedAt,
     [property: JsonPropertyName("user")] CompanyMemberUser User,
-    [property: JsonPropertyName("roles")] IReadOnlyList<CompanyMemberRole> Roles);
+    [property: JsonPropertyName("roles")] IReadOnlyList<CompanyMemberRole> Roles)
+{
+    // Unknown status codes are shown as they are.
+    public string StatusLabel => Status switch
+    {
+        "ACTIVE" => "Aktiv",
+        "PROBATION" => "Probezeit",
+        "SUSPENDED" => "Gesperrt",
+        _ => Status
+    };
+
+    public string RolesText => string.Join(", ", Roles.Select(role => role.Role?.Name).OfType<string>());
+}
