@@ -34,7 +34,8 @@ public sealed class ScsGarageSyncService(DesktopApiClient api, string documentsD
             .SelectMany(game => Directory.EnumerateFiles(game.Profiles, "game.sii", SearchOption.AllDirectories)
                 .Select(path => (game.Game, File: new FileInfo(path))))
             .Where(save => save.File.Directory?.Parent is { Name: "save", Parent: not null })
-            .MaxBy(save => save.File.LastWriteTimeUtc);
+            .OrderByDescending(save => save.File.LastWriteTimeUtc)
+            .FirstOrDefault();
         if (newest.File is null)
             throw new InvalidOperationException("Kein Spielstand von Euro Truck Simulator 2 oder American Truck Simulator gefunden.");
 
