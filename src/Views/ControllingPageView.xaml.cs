@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Pelretia.Telemetry.Views;
+
+public partial class ControllingPageView : UserControl
+{
+    public ControllingPageView()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace Pelretia.Telemetry.Views;
+
+public partial class SettingsPageView : UserControl
+{
+    public SettingsPageView()
+    {
+        InitializeComponent();
+    }
+}
