@@ -10,7 +10,7 @@ using Pelretia.Telemetry.Views;
 namespace Pelretia.Telemetry;
 
 /// <summary>
-/// Composes the services and the shell, opens the main window, and handles
+/// Composes the services and the shell, opens the main window and the in-game overlay, and handles
 /// the start arguments the Settings page relaunches the program with.
 /// </summary>
 public partial class App : Application
@@ -21,6 +21,7 @@ public partial class App : Application
     private int _recoveredCrashes;
     private object? _loggedException;
     private ShellViewModel? _shell;
+    private OverlayController? _overlay;
 
     protected override async void OnStartup(StartupEventArgs e)
     {
@@ -58,6 +59,7 @@ public partial class App : Application
             api, settings, companyContext, games, outbox, new AutostartService(), telemetry, plugins, updates, diagnostics, garageSync);
         MainWindow = new MainWindow(_shell);
         MainWindow.Show();
+        _overlay = new OverlayController(settings, telemetry, api, companyContext);
         telemetry.Start();
         await _shell.InitializeAsync();
         // Right after an update the check is skipped, so a release the installer did not apply
@@ -68,6 +70,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        _overlay?.Dispose();
         _shell?.Dispose();
         base.OnExit(e);
     }
