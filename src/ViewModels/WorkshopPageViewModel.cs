@@ -113,11 +113,12 @@ public sealed partial class WorkshopPageViewModel : PageViewModel, IAutoRefreshP
         private set
         {
             // Manage rights come from the server on each load. Changing them re-evaluates every
-            // command and the order-planning flag.
+            // command, the order-planning flag and the submit label.
             if (SetProperty(ref _canManage, value))
             {
                 RaiseCommandStates();
                 OnPropertyChanged(nameof(CanPlanOrder));
+                OnPropertyChanged(nameof(SubmitOrderLabel));
             }
         }
     }
