@@ -40,12 +40,14 @@ public sealed class OverlayController : IDisposable
         _timer.Start();
     }
 
+    /// <summary>
+    /// The window itself is closed by the application's shutdown, before this runs.
+    /// </summary>
     public void Dispose()
     {
         _timer.Stop();
         _telemetry.SnapshotChanged -= OnSnapshotChanged;
         _telemetry.StatusChanged -= OnStatusChanged;
-        _window.Close();
     }
 
     // Both events may arrive on the telemetry thread; they only keep the newest state, which the
