@@ -91,6 +91,10 @@ public sealed class DesktopApiClient : IDisposable
     public Task<T> GetPublicAsync<T>(string path, CancellationToken cancellationToken = default)
         => SendAsync<T>(HttpMethod.Get, path, null, false, cancellationToken);
 
+    /// <summary>An unauthenticated GET whose body the caller streams (a download); the caller disposes it.</summary>
+    public Task<HttpResponseMessage> GetPublicResponseAsync(string path, CancellationToken cancellationToken = default)
+        => SendRawAsync(HttpMethod.Get, path, null, false, cancellationToken);
+
     public Task<T> PostAsync<T>(string path, object? body, CancellationToken cancellationToken = default)
         => SendAsync<T>(HttpMethod.Post, path, body, true, cancellationToken);
 
