@@ -22,7 +22,7 @@ public sealed record TelemetryRuntimeStatus(
     bool PipeConnected,
     bool Recording,
     string Message,
-    string LastError,
+    string? LastError,
     DateTimeOffset? LastUploadAt,
     int PendingEvents,
     int LastBatchUploaded,
