@@ -18,6 +18,8 @@ app.Use(async (context, next) =>
 });
 
 app.MapAuth();
+app.MapShell();
+app.MapEvents();
 app.MapFallback(() => Api.Fail(404, "Diese Route gibt es nicht.", "NOT_FOUND"));
 
 app.Run();
