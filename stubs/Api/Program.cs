@@ -20,6 +20,8 @@ app.Use(async (context, next) =>
 app.MapAuth();
 app.MapShell();
 app.MapEvents();
+app.MapContracts();
+app.MapDispatch();
 app.MapFallback(() => Api.Fail(404, "Diese Route gibt es nicht.", "NOT_FOUND"));
 
 app.Run();
