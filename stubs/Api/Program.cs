@@ -22,6 +22,9 @@ app.MapShell();
 app.MapEvents();
 app.MapContracts();
 app.MapDispatch();
+app.MapWorkshop();
+app.MapControlling();
+app.MapPersonnel();
 app.MapFallback(() => Api.Fail(404, "Diese Route gibt es nicht.", "NOT_FOUND"));
 
 app.Run();
