@@ -25,6 +25,15 @@ app.MapDispatch();
 app.MapWorkshop();
 app.MapControlling();
 app.MapPersonnel();
+app.MapUpdates();
+app.MapTelemetry();
+app.MapFleet();
+app.MapEventDetails();
+app.MapFinance();
+app.MapStatistics();
+app.MapCareer();
+app.MapNews();
+app.MapAudit();
 app.MapFallback(() => Api.Fail(404, "Diese Route gibt es nicht.", "NOT_FOUND"));
 
 app.Run();
