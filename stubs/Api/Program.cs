@@ -34,6 +34,8 @@ app.MapStatistics();
 app.MapCareer();
 app.MapNews();
 app.MapAudit();
+app.MapJobs();
+app.MapApplications();
 app.MapFallback(() => Api.Fail(404, "Diese Route gibt es nicht.", "NOT_FOUND"));
 
 app.Run();

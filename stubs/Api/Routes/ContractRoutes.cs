@@ -64,6 +64,16 @@ public static class ContractRoutes
                 return Api.Ok();
             });
 
+        // The in-game overlay's contract: the caller's accepted or running assignment that is due first.
+        api.MapGet("contracts/active", (HttpContext context, string? companyId) =>
+        {
+            if (Api.Member(context, companyId) is not { } me) return Api.Forbidden();
+            var active = Api.Of("contracts", companyId)
+                .SelectMany(contract => Assignments(contract).Where(item => item.S("memberId") == me.S("id") && item.S("status") is "ACCEPTED" or "IN_PROGRESS").Select(item => Assigned(contract, item)))
+                .MinBy(item => item["contract"].T("dueAt"));
+            return active is null ? Api.Fail(404, "Du hast keinen angenommenen Auftrag.", "NO_ACTIVE_CONTRACT") : Api.Ok(active);
+        });
+
         api.MapPatch("contracts/{id}/status", (HttpContext context, string id, JsonObject body) =>
         {
             if (Api.Load(context, "contracts", id, true, out var contract, out _) is { } error) return error;
@@ -116,6 +126,13 @@ public static class ContractRoutes
     }
 
     public static IEnumerable<JsonObject> Assignments(JsonObject contract) => contract["assignments"]?.AsArray().OfType<JsonObject>() ?? [];
+
+    /// <summary>An assignment with its contract, as job rows and the overlay show it.</summary>
+    public static JsonObject Assigned(JsonObject contract, JsonObject assignment) => new()
+    {
+        ["id"] = assignment.S("id"), ["status"] = assignment.S("status"),
+        ["contract"] = new JsonObject { ["id"] = contract.S("id"), ["title"] = contract.S("title"), ["dueAt"] = assignment.S("plannedDueAt") ?? contract.S("validUntil") }
+    };
 
     private static JsonObject? Driver(string? companyId, string? memberId) =>
         Api.Of("members", companyId).FirstOrDefault(member => member.S("id") == memberId && member.S("status") is "ACTIVE" or "PROBATION");

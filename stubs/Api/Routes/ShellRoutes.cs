@@ -10,16 +10,36 @@ public static class ShellRoutes
 
         api.MapGet("companies", (HttpContext context) => Api.Ok(Api.Rows("companies")
             .Where(company => Api.Member(context, company.S("id")) is not null)
-            .Select(company =>
+            .Select(Summary)));
+
+        // Company data is edited by its owner and management only, as the client's company page offers it.
+        api.MapPatch("companies/{companyId}", (HttpContext context, string companyId, JsonObject body) =>
+        {
+            if (Api.Member(context, companyId) is not { } me || !Api.HasRole(me, "OWNER", "MANAGEMENT")) return Api.Forbidden();
+            if (string.IsNullOrWhiteSpace(body.S("name"))) return Api.Fail(400, "Bitte einen Firmennamen eingeben.", "VALIDATION_ERROR");
+            var company = Api.Find("companies", companyId)!;
+            company.Copy(body, "name", "tag", "logoUrl", "accentColor", "truckersmpVtcId");
+            return Api.Ok(Summary(company));
+        });
+
+        // A new company gets an owner and a driver role; its creator becomes its owner.
+        api.MapPost("companies", (HttpContext context, JsonObject body) =>
+        {
+            var name = body.S("name")?.Trim();
+            if (string.IsNullOrEmpty(name)) return Api.Fail(400, "Bitte einen Firmennamen eingeben.", "VALIDATION_ERROR");
+            var company = Api.Insert("companies", "cmp", new JsonObject
             {
-                var item = company.With(("_count", new JsonObject
-                {
-                    ["members"] = Api.Of("members", company.S("id")).Count(),
-                    ["jobs"] = Api.Of("jobs", company.S("id")).Count()
-                }));
-                item.Remove("controlling");
-                return item;
-            })));
+                ["name"] = name, ["tag"] = body.S("tag"), ["slug"] = string.Join('-', name.ToLowerInvariant().Split(' ', StringSplitOptions.RemoveEmptyEntries)),
+                ["logoUrl"] = null, ["accentColor"] = null, ["truckersmpVtcId"] = null, ["currency"] = "EUR"
+            });
+            var owner = Api.Insert("roles", "rol", new JsonObject { ["companyId"] = company.S("id"), ["name"] = "Inhaber", ["systemKey"] = "OWNER", ["priority"] = 100 });
+            Api.Insert("roles", "rol", new JsonObject { ["companyId"] = company.S("id"), ["name"] = "Fahrer", ["systemKey"] = "DRIVER", ["priority"] = 10 });
+            Api.Insert("members", "mem", new JsonObject
+            {
+                ["companyId"] = company.S("id"), ["userId"] = Api.CurrentUser(context).S("id"), ["status"] = "ACTIVE", ["title"] = "Inhaber", ["roleIds"] = new JsonArray(owner.S("id"))
+            });
+            return Api.Ok(Summary(company));
+        });
 
         api.MapGet("companies/{companyId}/members", (HttpContext context, string companyId) => Api.Member(context, companyId) is null
             ? Api.Forbidden()
@@ -83,6 +103,17 @@ public static class ShellRoutes
             checks = new { templates = "ok", audit = "ok", liveDispatch = "ok" }
         }));
         app.MapGet("health/ready", () => Api.Ok(new { status = "ok", apiVersion = Api.Version, checks = new { database = "up", cache = "up" } }));
+    }
+
+    private static JsonObject Summary(JsonObject company)
+    {
+        var item = company.With(("_count", new JsonObject
+        {
+            ["members"] = Api.Of("members", company.S("id")).Count(),
+            ["jobs"] = Api.Of("jobs", company.S("id")).Count()
+        }));
+        item.Remove("controlling");
+        return item;
     }
 
     private static IEnumerable<JsonObject> Notifications(HttpContext context)

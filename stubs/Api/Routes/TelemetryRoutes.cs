@@ -47,7 +47,7 @@ public static class TelemetryRoutes
                     ["signatureValid"] = item.S("signature") == Convert.ToBase64String(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(text))),
                     ["details"] = Describe(type, details), ["x"] = payload.D("x"), ["z"] = payload.D("z")
                 });
-                Record(context, payload, type, details);
+                Record(context, payload, type, details, device.S("id"));
             }
             return Api.Ok(new { acknowledged });
         });
@@ -68,25 +68,32 @@ public static class TelemetryRoutes
     };
 
     /// <summary>Keeps the job row of the event's job; jobs of drivers outside the company stay event-only.</summary>
-    private static void Record(HttpContext context, JsonObject payload, string? type, JsonNode? details)
+    private static void Record(HttpContext context, JsonObject payload, string? type, JsonNode? details, string? deviceId)
     {
         var job = Api.Find("jobs", payload.S("jobId"));
         if (type == "JOB_STARTED" && job is null && Api.Member(context, payload.S("companyId")) is { } member)
         {
-            Api.Table("jobs").Add(new JsonObject
+            var row = new JsonObject
             {
                 ["id"] = payload.S("jobId"), ["companyId"] = member.S("companyId"), ["memberId"] = member.S("id"), ["vehicleId"] = null,
                 ["assignmentId"] = null, ["status"] = "RECORDING", ["sourceCity"] = details.S("sourceCity"),
                 ["destinationCity"] = details.S("destinationCity"), ["cargoName"] = details.S("cargoName"), ["startedAt"] = payload.S("occurredAt"),
                 ["plannedDistanceKm"] = details.D("plannedDistanceKm"), ["riskLevel"] = "NONE", ["lastTelemetryAt"] = payload.S("occurredAt"),
-                ["sourceLabel"] = null, ["costs"] = 0, ["fineCost"] = 0
-            });
+                ["sourceLabel"] = null, ["costs"] = 0, ["fineCost"] = 0, ["game"] = payload.S("game"), ["deviceId"] = deviceId
+            };
+            row.Copy(details!.AsObject(), "jobMarket", "sourceCompany", "destinationCompany", "cargoWeightKg", "truckName", "trailerName", "clientVersion");
+            Api.Table("jobs").Add(row);
             return;
         }
         if (job is null || job.S("status") != "RECORDING") return;
         job["lastTelemetryAt"] = payload.S("occurredAt");
         if (type == "FINE") job["fineCost"] = job.D("fineCost") + details.D("fineCost");
-        if (type is "TOLL" or "FERRY" or "TRAIN") job["costs"] = job.D("costs") + details.D(type.ToLowerInvariant() + "Cost");
+        if (type is "TOLL" or "FERRY" or "TRAIN")
+        {
+            var key = type.ToLowerInvariant() + "Cost";
+            job[key] = job.D(key) + details.D(key);
+            job["costs"] = job.D("costs") + details.D(key);
+        }
         if (type is not ("JOB_DELIVERED" or "JOB_CANCELLED")) return;
         var summary = details?["summary"];
         job["status"] = type == "JOB_DELIVERED" ? "COMPLETED" : "ABORTED";
@@ -97,5 +104,6 @@ public static class TelemetryRoutes
         job["income"] = details.D("deliveredRevenue");
         job["damagePercent"] = Math.Round(summary.D("cargoDamage") * 100, 1);
         job["onTime"] = type == "JOB_DELIVERED";
+        job["summary"] = summary?.DeepClone();
     }
 }
