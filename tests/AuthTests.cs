@@ -17,6 +17,7 @@ public class AuthTests
         await client.GetAsync<object[]>("companies");
 
         Assert.Equal("usr_1", client.User!.Id);
+        Assert.Equal("access-1", api.LastBearer);
         Assert.Equal("access-1", (await data.Sessions().ReadAsync())!.AccessToken);
     }
 
@@ -34,6 +35,7 @@ public class AuthTests
 
         Assert.Contains("POST auth/desktop/refresh {\"refreshToken\":\"refresh-1\",\"csrfToken\":\"csrf-1\"}", api.Requests);
         Assert.Equal(2, calls);
+        Assert.Equal("access-2", api.LastBearer);
         Assert.Equal("refresh-2", (await data.Sessions().ReadAsync())!.RefreshToken);
     }
 
@@ -79,11 +81,14 @@ public class AuthTests
     }
 
     [Fact]
-    public async Task ATokenFileFromAnotherUserIsUnreadable()
+    public async Task AnUnreadableStoredSessionIsDroppedAtRestore()
     {
         using var data = new TestData();
         await File.WriteAllBytesAsync(data.PathOf("session.bin"), new byte[64]);
+        var api = new FakeApi();
 
-        await Assert.ThrowsAnyAsync<System.Security.Cryptography.CryptographicException>(() => data.Sessions().ReadAsync());
+        Assert.False(await new DesktopApiClient(await data.SettingsAsync(), data.Sessions(), api).RestoreAsync());
+        Assert.False(File.Exists(data.PathOf("session.bin")));
+        Assert.Empty(api.Requests);
     }
 }

@@ -34,7 +34,7 @@ public sealed class ReportTests
             Assert.Contains("LKW-01;Actros;Wartung fällig;2;1500;20;8000,00;5000,00;3000,00;3,33;40", lines);
             Assert.StartsWith("%PDF", File.ReadAllText(pdf));
         }
-        finally { File.Copy(pdf, "/tmp/" + Path.GetFileName(pdf), true); File.Copy(csv, "/tmp/" + Path.GetFileName(csv), true); File.Delete(csv); File.Delete(pdf); }
+        finally { File.Delete(csv); File.Delete(pdf); }
     }
 
     [Fact]
@@ -58,6 +58,6 @@ public sealed class ReportTests
             Assert.Contains("Netto;1740,25", lines);
             Assert.StartsWith("%PDF", File.ReadAllText(pdf));
         }
-        finally { File.Copy(pdf, "/tmp/" + Path.GetFileName(pdf), true); File.Copy(csv, "/tmp/" + Path.GetFileName(csv), true); File.Delete(csv); File.Delete(pdf); }
+        finally { File.Delete(csv); File.Delete(pdf); }
     }
 }

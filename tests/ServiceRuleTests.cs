@@ -51,11 +51,13 @@ public class ServiceRuleTests
         tracker.AddSample(Driving with { SpeedKph = 70, Refuel = true, FuelLiters = 498 }, start.AddSeconds(2));
         tracker.AddSample(Driving with { SpeedKph = 70, Refuel = true, FuelLiters = 497 }, start.AddSeconds(10));
         tracker.AddSample(Driving with { Paused = true }, start.AddSeconds(11));
+        tracker.AddSample(Driving with { SpeedKph = 90, UserThrottle = 1 }, start.AddSeconds(12));
 
         var metrics = tracker.Current;
-        Assert.Equal((1, 1, 3.0), (metrics.HarshBrakeCount, metrics.RefuelCount, metrics.FuelUsedLiters));
-        Assert.Equal(4, metrics.DrivingSeconds);
-        Assert.Equal(96, metrics.SafetyScore);
+        Assert.Equal((1, 1, 1, 3.0), (metrics.HarshBrakeCount, metrics.HarshAccelerationCount, metrics.RefuelCount, metrics.FuelUsedLiters));
+        Assert.Equal(5, metrics.DrivingSeconds);
+        // Comfort, eco, safety and planning each deduct differently, so a swapped slot shows here.
+        Assert.Equal((96, 97, 94, 100, 97), (metrics.ComfortScore, metrics.EcoScore, metrics.SafetyScore, metrics.EfficiencyScore, metrics.OverallScore));
 
         var restored = new DrivingStyleTracker();
         restored.Restore(tracker.Capture() with { IdleSeconds = double.NaN, HarshSteeringCount = -2 });
@@ -95,7 +97,7 @@ public class ServiceRuleTests
     }
 
     [Fact]
-    public async Task AnUnreadableDeviceStoreIsDeletedAndANewKeyMinted()
+    public async Task AnUnreadableDeviceStoreIsDeletedAndForgetsItsCredentials()
     {
         using var data = new TestData();
         await File.WriteAllTextAsync(data.PathOf("device.bin"), "kein Schutzformat");

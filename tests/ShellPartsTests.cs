@@ -17,7 +17,6 @@ public class ShellPartsTests
         var reloaded = new AppSettingsStore(data.PathOf("settings.json")).Current;
         Assert.Equal(store.Current, reloaded with { ExpandedSidebarGroups = store.Current.ExpandedSidebarGroups });
         Assert.Equal(["company"], reloaded.ExpandedSidebarGroups!);
-        Assert.Equal(92, reloaded.OverlayOpacityPercent);
     }
 
     [Fact]

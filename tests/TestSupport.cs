@@ -16,6 +16,9 @@ public sealed class FakeApi : HttpMessageHandler
 
     public List<string> Requests { get; } = [];
 
+    /// <summary>The bearer token of the latest request, or null when it carried none.</summary>
+    public string? LastBearer { get; private set; }
+
     public FakeApi On(string route, object? response) => On(route, _ => response);
 
     public FakeApi On(string route, Func<string?, object?> respond)
@@ -29,6 +32,7 @@ public sealed class FakeApi : HttpMessageHandler
         var key = $"{request.Method} {request.RequestUri!.PathAndQuery.TrimStart('/')}";
         var body = request.Content is null ? null : await request.Content.ReadAsStringAsync(cancellationToken);
         lock (Requests) Requests.Add(body is null ? key : $"{key} {body}");
+        LastBearer = request.Headers.Authorization?.Parameter;
         if (!_routes.TryGetValue(key, out var respond))
             return Json(HttpStatusCode.NotFound, new { error = new { message = $"Keine Route: {key}", code = "NOT_FOUND" } });
         return respond(body) switch

@@ -35,7 +35,9 @@ public sealed class PersonnelReportService
                 ["Vergütungsmodell", model],
                 ["Status", run.StatusLabel],
                 ["Freigegeben", Date(run.ApprovedAt)],
+                ["Freigegeben von", run.ApprovedBy ?? ""],
                 ["Gebucht", Date(run.PostedAt)],
+                ["Gebucht von", run.PostedBy ?? ""],
                 ["Währung", overview.Currency]
             ]),
             new("Leistung", ["Angabe", "Wert"],
