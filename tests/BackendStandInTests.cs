@@ -65,10 +65,9 @@ public sealed class BackendStandInTests : IAsyncLifetime
     /// <summary>Runs a command as a click does, once the page is idle, and waits until it is idle again.</summary>
     static async Task Click(PageViewModel page, ICommand command, object? parameter = null)
     {
-        for (var i = 0; page.IsBusy && i < 1000; i++) await Task.Delay(10);
+        await Pages.IdleAsync(page);
         Assert.True(command.CanExecute(parameter), page.Title);
-        command.Execute(parameter);
-        for (var i = 0; page.IsBusy && i < 1000; i++) await Task.Delay(10);
+        await Pages.Click(page, command, parameter);
         Assert.True(page.ErrorMessage is null, $"{page.Title}: {page.ErrorMessage}");
     }
 

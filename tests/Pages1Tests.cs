@@ -3,19 +3,13 @@ using System.Windows.Input;
 using Pelretia.Telemetry.Models;
 using Pelretia.Telemetry.Services;
 using Pelretia.Telemetry.ViewModels;
+using static Pelretia.Telemetry.Tests.Pages;
 
 namespace Pelretia.Telemetry.Tests;
 
 public class Pages1Tests
 {
     static CompanyContext Company() => new() { Selected = new CompanySummary("cmp_1", "Pelretia", "PEL", null, null, null, null, new CompanyCounts(2, 10)) };
-
-    /// <summary>Runs a command as a click does and waits until the page is no longer busy.</summary>
-    static async Task Click(PageViewModel page, ICommand command, object? parameter = null)
-    {
-        command.Execute(parameter);
-        while (page.IsBusy) await Task.Delay(5);
-    }
 
     static object Job(string id, string status) => new
     {
@@ -108,12 +102,13 @@ public class Pages1Tests
     }
 
     [Fact]
-    public async Task CompanyPageSavesTheSelectedCompanyAndReloadsTheCompanies()
+    public async Task CompanyPageSavesOrCreatesACompanyAndReloadsTheCompanies()
     {
         using var data = new TestData();
         var api = new FakeApi()
             .On("GET companies/cmp_1/members", new[] { Member("usr_1", "OWNER") })
-            .On("PATCH companies/cmp_1", new { id = "cmp_1" });
+            .On("PATCH companies/cmp_1", new { id = "cmp_1" })
+            .On("POST companies", new { id = "cmp_9" });
         var context = Company();
         var reloads = 0;
         var page = new CompanyPageViewModel(await data.SignedInClientAsync(api), context, () =>
@@ -132,6 +127,12 @@ public class Pages1Tests
         Assert.Contains("PATCH companies/cmp_1 {\"name\":\"Pelretia Logistik\",\"tag\":\"PEL\",\"logoUrl\":null,\"accentColor\":null,\"truckersmpVtcId\":null}", api.Requests);
         Assert.Equal(1, reloads);
         Assert.Equal("Pelretia Logistik", page.SelectedCompany!.Name);
+
+        page.NewCompanyName = "Baltic Haulage";
+        await Click(page, page.CreateCommand);
+
+        Assert.Contains("POST companies {\"name\":\"Baltic Haulage\",\"tag\":null}", api.Requests);
+        Assert.Equal(2, reloads);
     }
 
     [Fact]

@@ -3,6 +3,7 @@ using System.Windows.Input;
 using Pelretia.Telemetry.Models;
 using Pelretia.Telemetry.Services;
 using Pelretia.Telemetry.ViewModels;
+using static Pelretia.Telemetry.Tests.Pages;
 
 namespace Pelretia.Telemetry.Tests;
 
@@ -11,13 +12,6 @@ public class Pages2Tests
     const string SaveSlot = "Euro Truck Simulator 2/profiles/4D6178/save/autosave";
 
     static CompanyContext Company() => new() { Selected = new CompanySummary("cmp_1", "Pelretia", "PEL", null, null, null, null, new CompanyCounts(2, 10)) };
-
-    /// <summary>Runs a command as a click does and waits until the page is no longer busy.</summary>
-    static async Task Click(PageViewModel page, ICommand command)
-    {
-        command.Execute(null);
-        while (page.IsBusy) await Task.Delay(5);
-    }
 
     /// <summary>A documents folder holding a copy of the text save shipped under stubs/Game.</summary>
     static string DocumentsWithShippedSave(TestData data)
@@ -112,7 +106,7 @@ public class Pages2Tests
         page.NewName = "Montagskonvoi";
         await Click(page, page.CreateCommand);
         page.SelectedEvent = page.Events[1];
-        while (page.IsBusy) await Task.Delay(5);
+        await IdleAsync(page);
 
         Assert.Null(page.ErrorMessage);
         Assert.Contains("PUT events/evt_1/attendance {\"status\":\"CONFIRMED\"}", api.Requests);

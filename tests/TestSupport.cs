@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Windows.Input;
 using Pelretia.Telemetry.Services;
+using Pelretia.Telemetry.ViewModels;
 
 namespace Pelretia.Telemetry.Tests;
 
@@ -78,5 +80,22 @@ public sealed class TestData : IDisposable
     public void Dispose()
     {
         try { System.IO.Directory.Delete(Directory, recursive: true); } catch (IOException) { }
+    }
+}
+
+public static class Pages
+{
+    /// <summary>Runs a command as a click does and waits until the page is no longer busy.</summary>
+    public static async Task Click(PageViewModel page, ICommand command, object? parameter = null)
+    {
+        command.Execute(parameter);
+        await IdleAsync(page);
+    }
+
+    /// <summary>Waits at most ten seconds, so a page left busy fails the test instead of hanging it.</summary>
+    public static async Task IdleAsync(PageViewModel page)
+    {
+        for (var i = 0; page.IsBusy && i < 1000; i++) await Task.Delay(10);
+        Assert.False(page.IsBusy, $"{page.Title} bleibt beschäftigt.");
     }
 }

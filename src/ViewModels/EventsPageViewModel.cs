@@ -91,7 +91,11 @@ public sealed class EventsPageViewModel : PageViewModel
         var selectedId = SelectedEvent?.Id;
         Events.Clear();
         SelectedEvent = null;
-        if (company is null) return;
+        if (company is null)
+        {
+            CanManage = false;
+            return;
+        }
 
         var companyId = Uri.EscapeDataString(company.Id);
         var eventsTask = _api.GetAsync<IReadOnlyList<EventListItem>>($"events?companyId={companyId}");

@@ -55,6 +55,7 @@ public sealed class FinancePageViewModel : PageViewModel
             Months.Clear();
             ExpenseCategories.Clear();
             SelectedTransaction = null;
+            CanManage = false;
             return;
         }
 

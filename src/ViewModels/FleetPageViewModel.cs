@@ -107,6 +107,7 @@ public sealed class FleetPageViewModel : PageViewModel
             Members.Clear();
             Maintenance.Clear();
             SelectedAsset = null;
+            CanManage = false;
             return;
         }
 

@@ -50,8 +50,10 @@ public sealed class JobsPageViewModel : PageViewModel, ICancelablePage, IAutoRef
         get => _selectedJob;
         private set
         {
+            var previousId = _selectedJob?.Job.Id;
             if (!SetProperty(ref _selectedJob, value)) return;
-            ReviewNote = string.Empty;
+            // A reload of the same trip keeps a note being typed; another trip starts empty.
+            if (value?.Job.Id != previousId) ReviewNote = string.Empty;
             OnPropertyChanged(nameof(HasSelectedJob));
             OnPropertyChanged(nameof(CanReview));
             ApproveCommand.RaiseCanExecuteChanged();

@@ -40,7 +40,7 @@ public static class ApplicationRoutes
                 if (status == "ACCEPTED" && !Api.Of("members", companyId).Any(member => member.S("userId") == application.S("userId")))
                     Api.Insert("members", "mem", new JsonObject
                     {
-                        ["companyId"] = companyId, ["userId"] = application.S("userId"), ["status"] = "PROBATION", ["title"] = "Fahrer",
+                        ["companyId"] = companyId, ["userId"] = application.S("userId"), ["status"] = "PROBATION", ["joinedAt"] = Api.Now(), ["title"] = "Fahrer",
                         ["roleIds"] = new JsonArray(Api.Of("roles", companyId).Where(role => role.S("systemKey") == "DRIVER").Select(role => (JsonNode?)role.S("id")).ToArray())
                     });
                 return Api.Ok();

@@ -36,7 +36,7 @@ public static class ShellRoutes
             Api.Insert("roles", "rol", new JsonObject { ["companyId"] = company.S("id"), ["name"] = "Fahrer", ["systemKey"] = "DRIVER", ["priority"] = 10 });
             Api.Insert("members", "mem", new JsonObject
             {
-                ["companyId"] = company.S("id"), ["userId"] = Api.CurrentUser(context).S("id"), ["status"] = "ACTIVE", ["title"] = "Inhaber", ["roleIds"] = new JsonArray(owner.S("id"))
+                ["companyId"] = company.S("id"), ["userId"] = Api.CurrentUser(context).S("id"), ["status"] = "ACTIVE", ["joinedAt"] = Api.Now(), ["title"] = "Inhaber", ["roleIds"] = new JsonArray(owner.S("id"))
             });
             return Api.Ok(Summary(company));
         });
@@ -47,6 +47,7 @@ public static class ShellRoutes
             {
                 id = member.S("id"),
                 status = member.S("status"),
+                joinedAt = member.S("joinedAt"),
                 title = member.S("title"),
                 user = new { id = member.S("userId"), profile = new { displayName = Api.Name(member), avatarUrl = (string?)null } },
                 roles = Api.Roles(member).Select(role => new { role })
