@@ -60,8 +60,10 @@ public partial class App : Application
         MainWindow = new MainWindow(_shell);
         MainWindow.Show();
         _overlay = new OverlayController(settings, telemetry, api, companyContext);
-        telemetry.Start();
         await _shell.InitializeAsync();
+        // Started after the session and the companies are loaded, so a job already running in the
+        // game is recorded for the signed-in driver and the selected company.
+        telemetry.Start();
         // Right after an update the check is skipped, so a release the installer did not apply
         // cannot restart the program in a loop.
         if (!e.Args.Contains("--updated") && await _shell.Settings.TryInstallAutomaticUpdateAsync(["--updated"]))

@@ -70,6 +70,25 @@ public class TelemetryTests
     }
 
     [Fact]
+    public async Task AJobThatEndedWhileTheClientWasClosedIsDroppedAndTheNextOneStartsAfresh()
+    {
+        using var data = new TestData();
+        var (first, outbox, pipe) = await StartAsync(data, consent: true);
+        await DriveAsync(first, pipe, Drive.Take(5));
+        first.Dispose();
+
+        var (second, _, secondPipe) = await StartAsync(data, consent: true);
+        await DriveAsync(second, secondPipe, [Drive[^1]]);
+        Assert.Null(second.CurrentJobStartedAt);
+        Assert.False(second.Status.Recording);
+        Assert.False(File.Exists(data.PathOf("active-job.json")));
+        await DriveAsync(second, secondPipe, Drive.Take(2));
+        second.Dispose();
+
+        Assert.Equal(2, (await EventsAsync(outbox)).Count(e => e.GetProperty("eventType").GetString() == "JOB_STARTED"));
+    }
+
+    [Fact]
     public async Task AnUploadSignsTheBatchAndDeletesExactlyTheAcknowledgedEvents()
     {
         using var data = new TestData();
@@ -125,7 +144,7 @@ public class TelemetryTests
         var settings = await data.SettingsAsync();
         await settings.UpdateAsync(current => current with { TelemetryConsent = consent });
         var outbox = new OfflineEventStore(data.PathOf("outbox.db"));
-        var pipe = "pelretia-test-" + Guid.NewGuid().ToString("N");
+        var pipe = "pt-" + Guid.NewGuid().ToString("N")[..8];
         var coordinator = new TelemetryCoordinator(settings, new DesktopApiClient(settings, data.Sessions(), new FakeApi()), outbox,
             new DeviceCredentialStore(new SecureTokenStore(data.PathOf("device.bin"))), new CompanyContext(), data.Directory) { PipeName = pipe };
         coordinator.Start();

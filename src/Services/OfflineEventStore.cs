@@ -10,7 +10,6 @@ namespace Pelretia.Telemetry.Services;
 /// </summary>
 public sealed class OfflineEventStore(string databasePath)
 {
-    public string DatabasePath { get; } = databasePath;
 
     public async Task<int> CountAsync(CancellationToken cancellationToken = default)
     {
@@ -73,8 +72,8 @@ public sealed class OfflineEventStore(string databasePath)
 
     private async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken)
     {
-        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(DatabasePath))!);
-        var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = DatabasePath }.ToString());
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(databasePath))!);
+        var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = databasePath }.ToString());
         await connection.OpenAsync(cancellationToken);
         await using var command = new SqliteCommand(
             "CREATE TABLE IF NOT EXISTS outbox (id TEXT PRIMARY KEY, sequence INTEGER NOT NULL, payload TEXT NOT NULL, created_at TEXT NOT NULL)", connection);
