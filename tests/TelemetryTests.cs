@@ -169,6 +169,8 @@ public class TelemetryTests
             }
         }
         coordinator.SnapshotChanged -= onSnapshot;
+        // The next client may connect only once the server has let this one go and listens anew.
+        for (var i = 0; coordinator.Status.PipeConnected && i < 500; i++) await Task.Delay(10);
     }
 
     static async Task<JsonElement[]> EventsAsync(OfflineEventStore outbox) =>
