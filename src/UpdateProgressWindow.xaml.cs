@@ -7,8 +7,5 @@ namespace Pelretia.Telemetry;
 /// </summary>
 public partial class UpdateProgressWindow : Window
 {
-    public UpdateProgressWindow()
-    {
-        InitializeComponent();
-    }
+    public UpdateProgressWindow() => InitializeComponent();
 }

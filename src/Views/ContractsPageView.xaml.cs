@@ -4,8 +4,5 @@ namespace Pelretia.Telemetry.Views;
 
 public partial class ContractsPageView : UserControl
 {
-    public ContractsPageView()
-    {
-        InitializeComponent();
-    }
+    public ContractsPageView() => InitializeComponent();
 }

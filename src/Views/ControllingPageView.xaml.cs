@@ -4,8 +4,5 @@ namespace Pelretia.Telemetry.Views;
 
 public partial class ControllingPageView : UserControl
 {
-    public ControllingPageView()
-    {
-        InitializeComponent();
-    }
+    public ControllingPageView() => InitializeComponent();
 }

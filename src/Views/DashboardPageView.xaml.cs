@@ -4,8 +4,5 @@ namespace Pelretia.Telemetry.Views;
 
 public partial class DashboardPageView : UserControl
 {
-    public DashboardPageView()
-    {
-        InitializeComponent();
-    }
+    public DashboardPageView() => InitializeComponent();
 }

@@ -4,8 +4,5 @@ namespace Pelretia.Telemetry.Views;
 
 public partial class DiagnosticsPageView : UserControl
 {
-    public DiagnosticsPageView()
-    {
-        InitializeComponent();
-    }
+    public DiagnosticsPageView() => InitializeComponent();
 }

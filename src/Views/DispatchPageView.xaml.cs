@@ -4,8 +4,5 @@ namespace Pelretia.Telemetry.Views;
 
 public partial class DispatchPageView : UserControl
 {
-    public DispatchPageView()
-    {
-        InitializeComponent();
-    }
+    public DispatchPageView() => InitializeComponent();
 }

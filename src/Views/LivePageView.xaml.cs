@@ -4,8 +4,5 @@ namespace Pelretia.Telemetry.Views;
 
 public partial class LivePageView : UserControl
 {
-    public LivePageView()
-    {
-        InitializeComponent();
-    }
+    public LivePageView() => InitializeComponent();
 }

@@ -7,8 +7,5 @@ namespace Pelretia.Telemetry.Views;
 /// </summary>
 public partial class OverlayWindow : Window
 {
-    public OverlayWindow()
-    {
-        InitializeComponent();
-    }
+    public OverlayWindow() => InitializeComponent();
 }

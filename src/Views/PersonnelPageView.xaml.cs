@@ -4,8 +4,5 @@ namespace Pelretia.Telemetry.Views;
 
 public partial class PersonnelPageView : UserControl
 {
-    public PersonnelPageView()
-    {
-        InitializeComponent();
-    }
+    public PersonnelPageView() => InitializeComponent();
 }

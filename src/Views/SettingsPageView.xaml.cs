@@ -4,8 +4,5 @@ namespace Pelretia.Telemetry.Views;
 
 public partial class SettingsPageView : UserControl
 {
-    public SettingsPageView()
-    {
-        InitializeComponent();
-    }
+    public SettingsPageView() => InitializeComponent();
 }

@@ -4,8 +4,5 @@ namespace Pelretia.Telemetry.Views;
 
 public partial class WorkshopPageView : UserControl
 {
-    public WorkshopPageView()
-    {
-        InitializeComponent();
-    }
+    public WorkshopPageView() => InitializeComponent();
 }
