@@ -66,6 +66,14 @@ public static class Api
     public static IResult Forbidden() => Fail(403, "Dafür fehlt dir in dieser Firma die Berechtigung.", "FORBIDDEN");
     public static IResult NotFound() => Fail(404, "Der Eintrag wurde nicht gefunden.", "NOT_FOUND");
 
+    /// <summary>One page of the rows in the client's PagedResult shape; 30 rows a page unless asked, at most 100.</summary>
+    public static IResult Paged(IReadOnlyList<JsonObject> rows, int? page, int? pageSize, Func<JsonObject, JsonObject> item)
+    {
+        var size = Math.Clamp(pageSize ?? 30, 1, 100);
+        var current = Math.Max(1, page ?? 1);
+        return Ok(new { items = rows.Skip((current - 1) * size).Take(size).Select(item), total = rows.Count, page = current, pageSize = size, totalPages = (rows.Count + size - 1) / size });
+    }
+
     /// <summary>
     /// A route group whose routes answer 401 without a valid bearer token, which sends the client
     /// down its refresh path.
@@ -79,11 +87,14 @@ public static class Api
         return header.StartsWith("Bearer ", StringComparison.Ordinal) ? Find("users", AuthRoutes.UserIdOf(header[7..].Trim())) : null;
     }
 
+    /// <summary>The company's members who count as active: a member on probation drives and signs in like any other.</summary>
+    public static IEnumerable<JsonObject> ActiveMembers(string? companyId) => Of("members", companyId).Where(member => member.S("status") is "ACTIVE" or "PROBATION");
+
     /// <summary>The caller's active membership in the company, or null.</summary>
     public static JsonObject? Member(HttpContext context, string? companyId)
     {
         var userId = CurrentUser(context).S("id");
-        return Of("members", companyId).FirstOrDefault(member => member.S("userId") == userId && member.S("status") is "ACTIVE" or "PROBATION");
+        return ActiveMembers(companyId).FirstOrDefault(member => member.S("userId") == userId);
     }
 
     /// <summary>The caller's membership when it may manage the company (as the client's CanManage), or null.</summary>

@@ -2,7 +2,6 @@
 // exists only on Windows. The tests compile it in place of the package so that the program's
 // token stores run on Linux. Reversible, keyed per user, and it throws CryptographicException on
 // data it did not write. It is not a security boundary.
-using System.Security.Cryptography;
 using System.Text;
 
 namespace System.Security.Cryptography;

@@ -11,20 +11,10 @@ public static class ApplicationRoutes
         api.MapGet("applications/paged", (HttpContext context, string? companyId, int? page, int? pageSize) =>
         {
             if (Api.Manager(context, companyId) is null) return Api.Forbidden();
-            var size = Math.Clamp(pageSize ?? 30, 1, 100);
-            var current = Math.Max(1, page ?? 1);
-            var applications = Api.Of("applications", companyId).OrderByDescending(item => item.T("createdAt")).ToList();
-            return Api.Ok(new
+            return Api.Paged(Api.Of("applications", companyId).OrderByDescending(item => item.T("createdAt")).ToList(), page, pageSize, item =>
             {
-                items = applications.Skip((current - 1) * size).Take(size).Select(item =>
-                {
-                    var user = Api.Find("users", item.S("userId"));
-                    return item.With(("applicant", new JsonObject { ["id"] = user.S("id"), ["displayName"] = user.S("displayName"), ["avatarUrl"] = null, ["email"] = user.S("email") }));
-                }),
-                total = applications.Count,
-                page = current,
-                pageSize = size,
-                totalPages = (applications.Count + size - 1) / size
+                var user = Api.Find("users", item.S("userId"));
+                return item.With(("applicant", new JsonObject { ["id"] = user.S("id"), ["displayName"] = user.S("displayName"), ["avatarUrl"] = null, ["email"] = user.S("email") }));
             });
         });
 

@@ -21,7 +21,7 @@ public static class CareerRoutes
         api.MapGet("career/overview", (HttpContext context, string? companyId) =>
         {
             if (Api.Member(context, companyId) is not { } me) return Api.Forbidden();
-            var board = Api.Of("members", companyId).Where(member => member.S("status") is "ACTIVE" or "PROBATION")
+            var board = Api.ActiveMembers(companyId)
                 .Select(Career).OrderByDescending(career => career.Xp).ToList();
             var mine = board.First(career => career.Member.S("id") == me.S("id"));
             var achievements = Achievements.Select((item, index) =>
@@ -62,7 +62,7 @@ public static class CareerRoutes
 
     private static (JsonObject Member, Dictionary<string, decimal> Metrics, int Xp, int AchievementXp) Career(JsonObject member)
     {
-        var jobs = Api.Of("jobs", member.S("companyId")).Where(job => job.S("memberId") == member.S("id") && job.S("status") is not ("RECORDING" or "CANCELLED")).ToList();
+        var jobs = Api.Of("jobs", member.S("companyId")).Where(job => job.S("memberId") == member.S("id") && job.S("status") is not ("RECORDING" or "ABORTED")).ToList();
         var metrics = new Dictionary<string, decimal>
         {
             ["jobs"] = jobs.Count,

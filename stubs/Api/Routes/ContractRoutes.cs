@@ -15,17 +15,7 @@ public static class ContractRoutes
         api.MapGet("contracts/paged", (HttpContext context, string? companyId, int? page, int? pageSize) =>
         {
             if (Api.Member(context, companyId) is not { } me) return Api.Forbidden();
-            var size = Math.Clamp(pageSize ?? 30, 1, 100);
-            var current = Math.Max(1, page ?? 1);
-            var contracts = Api.Of("contracts", companyId).OrderByDescending(contract => contract.T("createdAt")).ToList();
-            return Api.Ok(new
-            {
-                items = contracts.Skip((current - 1) * size).Take(size).Select(contract => Item(contract, me)),
-                total = contracts.Count,
-                page = current,
-                pageSize = size,
-                totalPages = (contracts.Count + size - 1) / size
-            });
+            return Api.Paged(Api.Of("contracts", companyId).OrderByDescending(contract => contract.T("createdAt")).ToList(), page, pageSize, contract => Item(contract, me));
         });
 
         api.MapPost("contracts", (HttpContext context, string? companyId, JsonObject body) =>
@@ -135,7 +125,7 @@ public static class ContractRoutes
     };
 
     private static JsonObject? Driver(string? companyId, string? memberId) =>
-        Api.Of("members", companyId).FirstOrDefault(member => member.S("id") == memberId && member.S("status") is "ACTIVE" or "PROBATION");
+        Api.ActiveMembers(companyId).FirstOrDefault(member => member.S("id") == memberId);
 
     /// <summary>A new assignment starts with the contract's validity as its plan; the driver is notified.</summary>
     private static void Assign(JsonObject contract, JsonObject driver)

@@ -56,7 +56,7 @@ public static class DispatchRoutes
         var now = DateTimeOffset.UtcNow;
         var jobs = Api.Of("jobs", companyId).ToList();
         var assets = Api.Of("assets", companyId).Where(asset => asset.S("status") != "RETIRED").ToList();
-        var members = Api.Of("members", companyId).Where(member => member.S("status") is "ACTIVE" or "PROBATION").ToList();
+        var members = Api.ActiveMembers(companyId).ToList();
         var contracts = Api.Of("contracts", companyId).Where(contract => contract.S("status") != "CANCELLED").ToList();
 
         object? Driver(string? memberId) => members.FirstOrDefault(member => member.S("id") == memberId) is not { } member ? null : new

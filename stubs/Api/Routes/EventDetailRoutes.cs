@@ -13,7 +13,7 @@ public static class EventDetailRoutes
         {
             if (Api.Load(context, "events", id, false, out var item, out _) is { } error) return error;
             return Api.Ok(item.With(("attendances", new JsonArray(EventRoutes.Attendances(item)
-                .Select(attendance => (JsonNode)attendance.With(("displayName", Api.Find("users", attendance.S("userId")).S("displayName") ?? "—")))
+                .Select(attendance => (JsonNode)attendance.With(("displayName", Api.Name(attendance))))
                 .ToArray()))));
         });
 

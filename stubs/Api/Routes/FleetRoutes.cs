@@ -126,7 +126,7 @@ public static class FleetRoutes
                 totalValue = assets.Sum(asset => asset.Dn("residualValue") ?? asset.D("purchasePrice"))
             },
             assets,
-            members = Api.Of("members", companyId).Where(member => member.S("status") is "ACTIVE" or "PROBATION")
+            members = Api.ActiveMembers(companyId)
                 .Select(member => new { id = member.S("id"), displayName = Api.Name(member) }),
             maintenance
         };

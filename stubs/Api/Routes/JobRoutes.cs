@@ -14,17 +14,7 @@ public static class JobRoutes
         api.MapGet("jobs/paged", (HttpContext context, string? companyId, int? page, int? pageSize) =>
         {
             if (Api.Member(context, companyId) is null) return Api.Forbidden();
-            var size = Math.Clamp(pageSize ?? 30, 1, 100);
-            var current = Math.Max(1, page ?? 1);
-            var jobs = Api.Of("jobs", companyId).OrderByDescending(job => job.T("startedAt")).ToList();
-            return Api.Ok(new
-            {
-                items = jobs.Skip((current - 1) * size).Take(size).Select(Job),
-                total = jobs.Count,
-                page = current,
-                pageSize = size,
-                totalPages = (jobs.Count + size - 1) / size
-            });
+            return Api.Paged(Api.Of("jobs", companyId).OrderByDescending(job => job.T("startedAt")).ToList(), page, pageSize, Job);
         });
 
         api.MapGet("jobs/{id}", (HttpContext context, string id) =>
@@ -34,7 +24,7 @@ public static class JobRoutes
             return Api.Ok(new
             {
                 job = Job(job),
-                routePoints = route.Select(item => new { sequence = (int)item.D("sequence"), recordedAt = item.S("occurredAt"), x = item.D("x"), y = 0, z = item.D("z"), speedKph = (decimal?)null, fuelLiters = (decimal?)null, damage = (decimal?)null }),
+                routePoints = route.Select(item => new { sequence = (int)item.D("sequence"), recordedAt = item.S("occurredAt"), x = item.D("x"), y = item.D("y"), z = item.D("z"), speedKph = (decimal?)null, fuelLiters = (decimal?)null, damage = (decimal?)null }),
                 routePointCount = route.Count,
                 events = Events(id),
                 canReview = Api.CanManage(me) && job.S("status") is "COMPLETED" or "UNDER_REVIEW",
@@ -79,7 +69,7 @@ public static class JobRoutes
                     ("liveRoute", JsonSerializer.SerializeToNode(Route(job.S("id")).Select(item => new { recordedAt = item.S("occurredAt"), x = item.D("x"), z = item.D("z"), speedKph = (decimal?)null }))),
                     ("maximumDamagePercent", detail.D("cargoDamagePercent")));
             }).ToList();
-            var members = Api.Of("members", companyId).Count(member => member.S("status") is "ACTIVE" or "PROBATION");
+            var members = Api.ActiveMembers(companyId).Count();
             var active = drivers.Where(driver => driver.S("liveStatus") == "DRIVING").Select(driver => driver["driver"].S("id")).Distinct().Count();
             return Api.Ok(new
             {

@@ -101,7 +101,7 @@ public static class PersonnelRoutes
     private static JsonObject Generate(string companyId, string period, JsonObject me)
     {
         var items = new JsonArray();
-        foreach (var member in Api.Of("members", companyId).Where(member => member.S("status") is "ACTIVE" or "PROBATION"))
+        foreach (var member in Api.ActiveMembers(companyId))
         {
             var plan = Plan(companyId, member.S("id")!);
             if (!plan.B("isActive")) continue;

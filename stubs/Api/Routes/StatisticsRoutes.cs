@@ -54,7 +54,7 @@ public static class StatisticsRoutes
                 entries = Ranked(companyId!, since, now, item.Id).Select((driver, index) =>
                 {
                     var jobs = Jobs(companyId!, driver.Member.S("id"), since, now);
-                    var delivered = jobs.Count(job => job.S("status") != "CANCELLED");
+                    var delivered = jobs.Count(job => job.S("status") != "ABORTED");
                     var hours = jobs.Sum(job => job.D("durationSeconds")) / 3600;
                     var distance = jobs.Sum(job => job.D("distanceKm"));
                     var before = Value(Jobs(companyId!, driver.Member.S("id"), since - (now - since), since), item.Id);
@@ -66,7 +66,7 @@ public static class StatisticsRoutes
                         onTimeJobs = jobs.Count(job => job.B("onTime")), lateJobs = jobs.Count(job => job["onTime"] is not null && !job.B("onTime")), earlyJobs = 0,
                         plannedDrivingHours = Math.Round(jobs.Sum(job => job.D("plannedDistanceKm")) / 70, 1), actualDrivingHours = Math.Round(hours, 1),
                         restHours = 0, pauseHours = 0, driverDistanceKm = distance, averageSpeedKph = hours == 0 ? 0 : Math.Round(distance / hours, 1),
-                        maxSpeedKph = jobs.Max(job => job.D("maximumSpeedKph")), plannedDistanceKm = jobs.Sum(job => job.D("plannedDistanceKm")),
+                        maxSpeedKph = jobs.Max(job => job["summary"].D("maximumSpeedKph")), plannedDistanceKm = jobs.Sum(job => job.D("plannedDistanceKm")),
                         completionRate = Math.Round(delivered * 100m / jobs.Count, 1), riskScore = risk, riskLevel = risk >= 50 ? "HIGH" : risk >= 20 ? "MEDIUM" : "LOW",
                         directionKey = driver.Value > before ? "UP" : driver.Value < before ? "DOWN" : "SAME",
                         direction = driver.Value > before ? "steigend" : driver.Value < before ? "fallend" : "gleich",

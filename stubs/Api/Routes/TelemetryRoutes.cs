@@ -45,7 +45,7 @@ public static class TelemetryRoutes
                     ["id"] = id, ["jobId"] = payload.S("jobId"), ["sequence"] = payload.D("sequence"), ["eventType"] = type,
                     ["occurredAt"] = payload.S("occurredAt"), ["receivedAt"] = Api.Now(), ["riskLevel"] = "NONE",
                     ["signatureValid"] = item.S("signature") == Convert.ToBase64String(HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(text))),
-                    ["details"] = Describe(type, details), ["x"] = payload.D("x"), ["z"] = payload.D("z")
+                    ["details"] = Describe(type, details), ["x"] = payload.D("x"), ["y"] = payload.D("y"), ["z"] = payload.D("z")
                 });
                 Record(context, payload, type, details, device.S("id"));
             }

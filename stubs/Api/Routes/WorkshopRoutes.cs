@@ -30,7 +30,7 @@ public static class WorkshopRoutes
             order["status"] = order.S("plannedAt") is null ? "REPORTED" : "PLANNED";
             Api.Insert("workshopOrders", "wo", order);
             if (!manage)
-                foreach (var manager in Api.Of("members", companyId).Where(member => member.S("status") is "ACTIVE" or "PROBATION" && Api.CanManage(member)))
+                foreach (var manager in Api.ActiveMembers(companyId).Where(Api.CanManage))
                     Api.Notify(manager, "WORKSHOP_ORDER_REPORTED", "Neue Werkstattmeldung", $"{Api.Name(me)}: {order.S("title")}", "/workshop", new { companyId, orderId = order.S("id") });
             return Api.Ok(order);
         });
