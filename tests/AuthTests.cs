@@ -5,8 +5,6 @@ namespace Pelretia.Telemetry.Tests;
 
 public class AuthTests
 {
-    static object Tokens(int n) => new { accessToken = $"access-{n}", refreshToken = $"refresh-{n}", csrfToken = $"csrf-{n}", user = new { id = "usr_1", displayName = "Max Fahrer" } };
-
     [Fact]
     public async Task SignInStoresTheSessionAndSendsTheBearer()
     {
@@ -28,7 +26,7 @@ public class AuthTests
         var calls = 0;
         var api = new FakeApi()
             .On("GET companies", _ => ++calls == 1 ? FakeApi.Json(HttpStatusCode.Unauthorized, new { error = new { message = "abgelaufen" } }) : Array.Empty<object>())
-            .On("POST auth/desktop/refresh", Tokens(2));
+            .On("POST auth/desktop/refresh", TestData.Tokens(2));
         var client = await data.SignedInClientAsync(api);
 
         await client.GetAsync<object[]>("companies");
@@ -72,7 +70,7 @@ public class AuthTests
     {
         using var data = new TestData();
         await data.SignedInClientAsync(new FakeApi());
-        var api = new FakeApi().On("POST auth/desktop/refresh", Tokens(3));
+        var api = new FakeApi().On("POST auth/desktop/refresh", TestData.Tokens(3));
         var restarted = new DesktopApiClient(await data.SettingsAsync(), data.Sessions(), api);
 
         Assert.True(await restarted.RestoreAsync());

@@ -26,9 +26,7 @@ public sealed class BackendStandInTests : IAsyncLifetime
         listener.Stop();
         // tests/bin/<configuration>/<framework>/ mirrors stubs/Api/bin/<configuration>/<framework>/.
         var output = new DirectoryInfo(AppContext.BaseDirectory);
-        var root = output;
-        while (!File.Exists(Path.Combine(root!.FullName, "Pelretia.Telemetry.sln"))) root = root.Parent;
-        var dll = Path.Combine(root.FullName, "stubs", "Api", "bin", output.Parent!.Name, output.Name, "Api.dll");
+        var dll = TestData.RepoPath("stubs", "Api", "bin", output.Parent!.Name, output.Name, "Api.dll");
         var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
         {
             ArgumentList = { dll, "--urls", _baseUrl.TrimEnd('/') },
@@ -86,7 +84,7 @@ public sealed class BackendStandInTests : IAsyncLifetime
         await ReloadCompanies();
 
         var outbox = new OfflineEventStore(_data.PathOf("outbox.db"));
-        var telemetry = new TelemetryCoordinator(settings, api, outbox, new DeviceCredentialStore(new SecureTokenStore(_data.PathOf("device.bin"))), company, _data.Directory);
+        var telemetry = new TelemetryCoordinator(settings, api, outbox, _data.Devices(), company, _data.Directory);
         var unread = -1;
         var jobs = new JobsPageViewModel(api, company);
         var contracts = new ContractsPageViewModel(api, company);

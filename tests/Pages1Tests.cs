@@ -1,5 +1,3 @@
-using System.Net;
-using System.Windows.Input;
 using Pelretia.Telemetry.Models;
 using Pelretia.Telemetry.Services;
 using Pelretia.Telemetry.ViewModels;
@@ -9,8 +7,6 @@ namespace Pelretia.Telemetry.Tests;
 
 public class Pages1Tests
 {
-    static CompanyContext Company() => new() { Selected = new CompanySummary("cmp_1", "Pelretia", "PEL", null, null, null, null, new CompanyCounts(2, 10)) };
-
     static object Job(string id, string status) => new
     {
         id, status, riskLevel = "NONE", jobMarket = "freight_market", startedAt = "2025-01-14T08:00:00Z",
@@ -18,12 +14,6 @@ public class Pages1Tests
         driver = new { id = "mem_1", displayName = "Max Fahrer" }, device = new { id = "dev_1", name = "PC" },
         summary = new { sampleCount = 2, anomalySignals = Array.Empty<string>(), computedAt = "2025-01-14T16:00:00Z" },
         reviews = Array.Empty<object>()
-    };
-
-    static object Member(string userId, string systemKey) => new
-    {
-        id = "mem_" + userId, status = "ACTIVE", user = new { id = userId, profile = new { displayName = "Max Fahrer" } },
-        roles = new[] { new { role = new { id = "role_1", name = "Inhaber", systemKey, priority = 1 } } }
     };
 
     [Fact]

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Windows.Input;
 using Pelretia.Telemetry.Models;
 using Pelretia.Telemetry.Services;
 using Pelretia.Telemetry.ViewModels;
@@ -11,16 +10,12 @@ public class Pages2Tests
 {
     const string SaveSlot = "Euro Truck Simulator 2/profiles/4D6178/save/autosave";
 
-    static CompanyContext Company() => new() { Selected = new CompanySummary("cmp_1", "Pelretia", "PEL", null, null, null, null, new CompanyCounts(2, 10)) };
-
     /// <summary>A documents folder holding a copy of the text save shipped under stubs/Game.</summary>
     static string DocumentsWithShippedSave(TestData data)
     {
-        var repo = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(repo.FullName, "stubs", "Game", "Documents"))) repo = repo.Parent!;
         var documents = data.PathOf("Documents");
         Directory.CreateDirectory(Path.Combine(documents, SaveSlot));
-        File.Copy(Path.Combine(repo.FullName, "stubs", "Game", "Documents", SaveSlot, "game.sii"), Path.Combine(documents, SaveSlot, "game.sii"));
+        File.Copy(TestData.RepoPath("stubs", "Game", "Documents", SaveSlot, "game.sii"), Path.Combine(documents, SaveSlot, "game.sii"));
         return documents;
     }
 
@@ -93,7 +88,7 @@ public class Pages2Tests
                 new { id = "evt_1", name = "Sonntagskonvoi", startsAt = "2025-01-19T18:00:00Z", source = "LOCAL" },
                 new { id = "evt_2", name = "Nachtfahrt", startsAt = "2025-01-20T21:00:00Z", source = "LOCAL" }
             })
-            .On("GET companies/cmp_1/members", new[] { new { id = "mem_1", status = "ACTIVE", user = new { id = "usr_1" }, roles = new[] { new { role = new { id = "r1", name = "Inhaber", systemKey = "OWNER" } } } } })
+            .On("GET companies/cmp_1/members", new[] { Member("usr_1", "OWNER") })
             .On("GET events/evt_1", new { id = "evt_1", name = "Sonntagskonvoi", startsAt = "2025-01-19T18:00:00Z", attendances = new[] { new { id = "att_1", userId = "usr_1", displayName = "Max Fahrer", status = "UNSURE" } } })
             .On("GET events/evt_2", new { id = "evt_2", name = "Nachtfahrt", startsAt = "2025-01-20T21:00:00Z" })
             .On("PUT events/evt_1/attendance", new { })

@@ -6,7 +6,7 @@ namespace Pelretia.Telemetry.Tests;
 public sealed class ReportTests
 {
     [Fact]
-    public async Task Controlling_report_is_written_as_csv_and_pdf()
+    public async Task ControllingReportIsWrittenAsCsvAndPdf()
     {
         var goal = new ControllingGoal(8000m, 10000m, 80m, false, false);
         var overview = new ControllingOverview(
@@ -38,7 +38,7 @@ public sealed class ReportTests
     }
 
     [Fact]
-    public async Task Payslip_is_written_as_csv_and_pdf()
+    public async Task PayslipIsWrittenAsCsvAndPdf()
     {
         var item = new PayrollItem("p1", "m1", "Max Fahrer", "PER_KM", 12, 1, 3400.5m, 0m, 0m, 1700.25m, 50m, 25m, 0m, 10m, 20m, 5m,
             1775.25m, 35m, 1740.25m, 95m, 80m, 88m, new PayrollBreakdown(10, 11, 0, 31.2m, 30m));

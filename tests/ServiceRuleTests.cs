@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Pelretia.Telemetry.Models;
 using Pelretia.Telemetry.Services;
 
@@ -84,11 +83,11 @@ public class ServiceRuleTests
     public async Task DeviceKeysAreStablePerUserAndSurviveARestart()
     {
         using var data = new TestData();
-        var store = new DeviceCredentialStore(new SecureTokenStore(data.PathOf("device.bin")));
+        var store = data.Devices();
         var key = await store.GetDeviceKeyAsync("usr_1");
         await store.SaveAsync(new DeviceCredential("usr_1", "dev_1", DateTimeOffset.UnixEpoch));
 
-        var restarted = new DeviceCredentialStore(new SecureTokenStore(data.PathOf("device.bin")));
+        var restarted = data.Devices();
 
         Assert.Equal(43, key.Length);
         Assert.Equal(key, await restarted.GetDeviceKeyAsync("usr_1"));
@@ -101,7 +100,7 @@ public class ServiceRuleTests
     {
         using var data = new TestData();
         await File.WriteAllTextAsync(data.PathOf("device.bin"), "kein Schutzformat");
-        var store = new DeviceCredentialStore(new SecureTokenStore(data.PathOf("device.bin")));
+        var store = data.Devices();
 
         Assert.Null(await store.GetAsync("usr_1"));
         Assert.False(File.Exists(data.PathOf("device.bin")));

@@ -50,7 +50,7 @@ public class ShellPartsTests
         var api = await data.SignedInClientAsync(new FakeApi());
         var context = new CompanyContext();
         var outbox = new OfflineEventStore(data.PathOf("outbox.db"));
-        var telemetry = new TelemetryCoordinator(await data.SettingsAsync(), api, outbox, new DeviceCredentialStore(new SecureTokenStore(data.PathOf("device.bin"))), context, data.Directory);
+        var telemetry = new TelemetryCoordinator(await data.SettingsAsync(), api, outbox, data.Devices(), context, data.Directory);
 
         Assert.Equal(TimeSpan.FromSeconds(10), AutoRefreshPolicy.GetInterval(new DashboardPageViewModel(api, context, outbox, new GameDetectionService(), telemetry)));
         Assert.Equal(TimeSpan.FromSeconds(45), AutoRefreshPolicy.GetInterval(new WorkshopPageViewModel(api, context)));

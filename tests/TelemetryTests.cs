@@ -8,7 +8,7 @@ namespace Pelretia.Telemetry.Tests;
 
 public class TelemetryTests
 {
-    static readonly string[] Drive = File.ReadAllLines(FindDriveFile());
+    static readonly string[] Drive = File.ReadAllLines(TestData.RepoPath("stubs", "Game", "drive.jsonl"));
 
     [Fact]
     public async Task AJobDrivenThroughThePipeIsQueuedInOrderAndItsFileRemovedAtTheEnd()
@@ -133,7 +133,7 @@ public class TelemetryTests
         var outbox = new OfflineEventStore(data.PathOf("outbox.db"));
         for (var i = 0; i < ids.Length; i++)
             await outbox.EnqueueAsync(new PendingTelemetryEvent(ids[i], i + 1, $"{{\"sequence\":{i + 1}}}", DateTimeOffset.UtcNow));
-        var credentials = new DeviceCredentialStore(new SecureTokenStore(data.PathOf("device.bin")));
+        var credentials = data.Devices();
         var client = await data.SignedInClientAsync(api);
         return (new TelemetryCoordinator(await data.SettingsAsync(), client, outbox, credentials, new CompanyContext(), data.Directory), outbox, credentials);
     }
@@ -146,7 +146,7 @@ public class TelemetryTests
         var outbox = new OfflineEventStore(data.PathOf("outbox.db"));
         var pipe = "pt-" + Guid.NewGuid().ToString("N")[..8];
         var coordinator = new TelemetryCoordinator(settings, new DesktopApiClient(settings, data.Sessions(), new FakeApi()), outbox,
-            new DeviceCredentialStore(new SecureTokenStore(data.PathOf("device.bin"))), new CompanyContext(), data.Directory) { PipeName = pipe };
+            data.Devices(), new CompanyContext(), data.Directory) { PipeName = pipe };
         coordinator.Start();
         return (coordinator, outbox, pipe);
     }
@@ -175,11 +175,4 @@ public class TelemetryTests
 
     static async Task<JsonElement[]> EventsAsync(OfflineEventStore outbox) =>
         (await outbox.ReadBatchAsync(100)).Select(e => JsonDocument.Parse(e.Payload).RootElement).ToArray();
-
-    static string FindDriveFile()
-    {
-        var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory.FullName, "stubs", "Game", "drive.jsonl"))) directory = directory.Parent!;
-        return Path.Combine(directory.FullName, "stubs", "Game", "drive.jsonl");
-    }
 }

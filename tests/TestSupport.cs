@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Windows.Input;
+using Pelretia.Telemetry.Models;
 using Pelretia.Telemetry.Services;
 using Pelretia.Telemetry.ViewModels;
 
@@ -68,10 +69,23 @@ public sealed class TestData : IDisposable
 
     public AuthSessionStore Sessions() => new(new SecureTokenStore(PathOf("session.bin")));
 
+    public DeviceCredentialStore Devices() => new(new SecureTokenStore(PathOf("device.bin")));
+
+    /// <summary>The API's sign-in answer for usr_1, its tokens numbered n.</summary>
+    public static object Tokens(int n) => new { accessToken = $"access-{n}", refreshToken = $"refresh-{n}", csrfToken = $"csrf-{n}", user = new { id = "usr_1", displayName = "Max Fahrer" } };
+
+    /// <summary>A path in the repository, whose root is found upwards from the test output.</summary>
+    public static string RepoPath(params string[] parts)
+    {
+        var root = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(root.FullName, "Pelretia.Telemetry.sln"))) root = root.Parent!;
+        return Path.Combine([root.FullName, .. parts]);
+    }
+
     /// <summary>A client signed in as usr_1 through the real login path.</summary>
     public async Task<DesktopApiClient> SignedInClientAsync(FakeApi api)
     {
-        api.On("POST auth/desktop/login", new { accessToken = "access-1", refreshToken = "refresh-1", csrfToken = "csrf-1", user = new { id = "usr_1", displayName = "Max Fahrer" } });
+        api.On("POST auth/desktop/login", Tokens(1));
         var client = new DesktopApiClient(await SettingsAsync(), Sessions(), api);
         await client.LoginAsync("max@example.com", "sicheres-passwort");
         return client;
@@ -85,6 +99,16 @@ public sealed class TestData : IDisposable
 
 public static class Pages
 {
+    /// <summary>A company context with cmp_1 selected, as the page tests' fake routes expect.</summary>
+    public static CompanyContext Company() => new() { Selected = new CompanySummary("cmp_1", "Pelretia", "PEL", null, null, null, null, new CompanyCounts(2, 10)) };
+
+    /// <summary>A member of cmp_1 in the shape of companies/{id}/members, with one role.</summary>
+    public static object Member(string userId, string systemKey) => new
+    {
+        id = "mem_" + userId, status = "ACTIVE", user = new { id = userId, profile = new { displayName = "Max Fahrer" } },
+        roles = new[] { new { role = new { id = "role_1", name = "Inhaber", systemKey, priority = 1 } } }
+    };
+
     /// <summary>Runs a command as a click does and waits until the page is no longer busy.</summary>
     public static async Task Click(PageViewModel page, ICommand command, object? parameter = null)
     {

@@ -17,7 +17,7 @@ public sealed class UpdateTests
     }
 
     [Fact]
-    public async Task Compatibility_comes_from_the_version_route()
+    public async Task CompatibilityComesFromTheVersionRoute()
     {
         var (updates, api, data) = await CreateAsync();
         using var _ = data;
@@ -33,7 +33,7 @@ public sealed class UpdateTests
     [InlineData("1.21.0", true)]
     [InlineData("1.20.2", false)]
     [InlineData("1.9.9", false)]
-    public async Task Only_a_newer_release_is_offered(string version, bool available)
+    public async Task OnlyANewerReleaseIsOffered(string version, bool available)
     {
         var (updates, api, data) = await CreateAsync();
         using var _ = data;
@@ -47,11 +47,8 @@ public sealed class UpdateTests
     }
 
     [Fact]
-    public async Task A_download_that_fails_the_check_is_deleted_and_never_launched()
+    public async Task ADownloadThatFailsTheCheckIsDeletedAndNeverLaunched()
     {
-        // On Windows the launch would really start msiexec; there the download path is left to the
-        // failing-check test.
-        if (OperatingSystem.IsWindows()) return;
         var (updates, api, data) = await CreateAsync();
         using var _ = data;
         api.On("GET updates/files/setup.msi", _ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Installer) });
@@ -64,8 +61,11 @@ public sealed class UpdateTests
     }
 
     [Fact]
-    public async Task A_download_that_passes_the_check_is_kept_with_progress_up_to_its_size()
+    public async Task ADownloadThatPassesTheCheckIsKeptWithProgressUpToItsSize()
     {
+        // On Windows the launch would really start msiexec; there the download path is left to the
+        // failing-check test.
+        if (OperatingSystem.IsWindows()) return;
         var (updates, api, data) = await CreateAsync();
         using var _ = data;
         api.On("GET updates/files/setup.msi", _ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(Installer) });
