@@ -16,17 +16,7 @@ public sealed record ContractListItem(
     [property: JsonPropertyName("cargoName")] string CargoName,
     [property: JsonPropertyName("plannedDistanceKm")] decimal PlannedDistanceKm,
     [property: JsonPropertyName("reward")] decimal? Reward,
-    [property: JsonPropertyName("validFrom")] DateTimeOffset? ValidFrom,
-    [property: JsonPropertyName("validUntil")] DateTimeOffset? ValidUntil,
-    [property: JsonPropertyName("currentUserAssignmentStatus")] string? CurrentUserAssignmentStatus,
-    [property: JsonPropertyName("_count")] ContractCount? Count,
-    [property: JsonPropertyName("assignments")] IReadOnlyList<ContractAssignmentItem>? Assignments);
-
-public sealed record ContractAssignmentItem(
-    [property: JsonPropertyName("id")] string Id,
-    [property: JsonPropertyName("status")] string Status,
-    [property: JsonPropertyName("member")] ContractAssignmentMember Member,
-    [property: JsonPropertyName("job")] ContractAssignmentJob? Job);
+    [property: JsonPropertyName("currentUserAssignmentStatus")] string? CurrentUserAssignmentStatus);
 
 public sealed record ContractTemplateListItem(
     [property: JsonPropertyName("id")] string Id,

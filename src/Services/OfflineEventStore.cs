@@ -10,7 +10,6 @@ namespace Pelretia.Telemetry.Services;
 /// </summary>
 public sealed class OfflineEventStore(string databasePath)
 {
-
     public async Task<int> CountAsync(CancellationToken cancellationToken = default)
     {
         await using var connection = await OpenAsync(cancellationToken);

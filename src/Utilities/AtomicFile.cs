@@ -1,4 +1,5 @@
 using System.IO;
+
 namespace Pelretia.Telemetry.Utilities;
 
 /// <summary>

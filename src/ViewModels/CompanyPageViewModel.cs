@@ -78,10 +78,10 @@ public sealed class CompanyPageViewModel : PageViewModel
         await _api.PatchAsync<JsonElement>($"companies/{Uri.EscapeDataString(company.Id)}", new
         {
             name = Name.Trim(),
-            tag = Blank(Tag),
-            logoUrl = Blank(LogoUrl),
-            accentColor = Blank(AccentColor),
-            truckersmpVtcId = Blank(TruckersMpVtcId)
+            tag = Optional(Tag),
+            logoUrl = Optional(LogoUrl),
+            accentColor = Optional(AccentColor),
+            truckersmpVtcId = Optional(TruckersMpVtcId)
         });
         SuccessMessage = "Firmendaten wurden gespeichert.";
         // The shell's reload replaces the selected company; its own page refresh is skipped while
@@ -94,12 +94,12 @@ public sealed class CompanyPageViewModel : PageViewModel
     {
         if (string.IsNullOrWhiteSpace(NewCompanyName))
             throw new InvalidOperationException("Bitte einen Firmennamen eingeben.");
-        await _api.PostAsync<JsonElement>("companies", new { name = NewCompanyName.Trim(), tag = Blank(NewCompanyTag) });
+        await _api.PostAsync<JsonElement>("companies", new { name = NewCompanyName.Trim(), tag = Optional(NewCompanyTag) });
         NewCompanyName = NewCompanyTag = string.Empty;
         SuccessMessage = "Firma wurde angelegt.";
         await _reloadCompanies();
         await LoadAsync();
     });
 
-    private static string? Blank(string value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
+    private static string? Optional(string value) => string.IsNullOrWhiteSpace(value) ? null : value.Trim();
 }

@@ -39,16 +39,14 @@ public sealed class StatisticsPageViewModel : PageViewModel
     public string SelectedPeriod { get => _selectedPeriod; set => SetProperty(ref _selectedPeriod, value); }
     public string SelectedCategory { get => _selectedCategory; set => SetProperty(ref _selectedCategory, value); }
     public RankingList? Ranking { get => _ranking; private set => SetProperty(ref _ranking, value); }
-    public RankingChallengeStatus? Challenge { get => _challenge; private set => SetProperty(ref _challenge, value); }
-    public TopTransportCategoryList? TopTransports { get => _topTransports; private set => SetProperty(ref _topTransports, value); }
 
-    public string ChallengeText => Challenge is not { Enabled: true } challenge
+    public string ChallengeText => _challenge is not { Enabled: true } challenge
         ? "Keine Challenge aktiv"
         : challenge.EndsAt is { } endsAt
             ? $"{challenge.PeriodDays} Tage · endet {endsAt.LocalDateTime:g}"
             : $"{challenge.PeriodDays} Tage";
 
-    public string RangeText => TopTransports is { Range: { } range }
+    public string RangeText => _topTransports is { Range: { } range }
         ? $"{range.From.LocalDateTime:d} – {range.To.LocalDateTime:d}"
         : "—";
 
@@ -62,8 +60,8 @@ public sealed class StatisticsPageViewModel : PageViewModel
         if (company is null)
         {
             Ranking = null;
-            Challenge = null;
-            TopTransports = null;
+            _challenge = null;
+            _topTransports = null;
             Rankings.Clear();
             ChallengeEntries.Clear();
             TopTransportCategories.Clear();
@@ -80,12 +78,12 @@ public sealed class StatisticsPageViewModel : PageViewModel
         await Task.WhenAll(rankingTask, challengeTask, topTask);
 
         Ranking = await rankingTask;
-        Challenge = await challengeTask;
-        TopTransports = await topTask;
+        _challenge = await challengeTask;
+        _topTransports = await topTask;
         Replace(Rankings, Ranking.Entries);
         // The challenge keeps one list per category; a category without one shows none.
-        Replace(ChallengeEntries, Challenge.Entries?.GetValueOrDefault(category) ?? []);
-        Replace(TopTransportCategories, TopTransports.Categories);
+        Replace(ChallengeEntries, _challenge.Entries?.GetValueOrDefault(category) ?? []);
+        Replace(TopTransportCategories, _topTransports.Categories);
         RaiseTexts();
     }
 
