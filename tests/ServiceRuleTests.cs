@@ -107,6 +107,26 @@ public class ServiceRuleTests
     }
 
     [Fact]
+    public void PluginInstallCopiesTheBundledFileAndBacksUpADifferentOne()
+    {
+        using var data = new TestData();
+        var service = new ScsPluginInstallationService();
+        var empty = Path.Combine(data.Directory, "leer");
+        var outdated = Path.Combine(data.Directory, "alt");
+        Directory.CreateDirectory(outdated);
+        File.WriteAllText(Path.Combine(outdated, "scs-telemetry.dll"), "altes Plugin");
+        var bundled = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "scs-plugin", "scs-telemetry.dll"));
+
+        service.Install(new ScsGameInstallation("Euro Truck Simulator 2", empty, false, false, null, null));
+        service.Install(new ScsGameInstallation("American Truck Simulator", outdated, true, false, null, null));
+
+        Assert.Equal(bundled, File.ReadAllBytes(Path.Combine(empty, "scs-telemetry.dll")));
+        Assert.Equal(bundled, File.ReadAllBytes(Path.Combine(outdated, "scs-telemetry.dll")));
+        Assert.Equal("altes Plugin", File.ReadAllText(Assert.Single(Directory.GetFiles(outdated, "scs-telemetry.backup-*.dll"))));
+        Assert.Single(Directory.GetFiles(empty));
+    }
+
+    [Fact]
     public void DiagnosticsTelemetryCheckPrefersNoGameThenErrorThenPipe()
     {
         Assert.Equal("BEREIT", SystemDiagnosticsService.BuildTelemetryCheck(null, false, "Fehler").Status);
