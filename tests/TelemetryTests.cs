@@ -70,6 +70,41 @@ public class TelemetryTests
     }
 
     [Fact]
+    public async Task ClosingOnAUiThreadDuringAJobSavesItWithoutHanging()
+    {
+        using var data = new TestData();
+        var (first, _, pipe) = await StartAsync(data, consent: true);
+        await DriveAsync(first, pipe, Drive.Take(15));
+        var startedAt = first.CurrentJobStartedAt;
+        // Gone before closing, so only the final save can bring it back.
+        File.Delete(data.PathOf("active-job.json"));
+
+        var ui = new Thread(() => new OwnThreadContext().Run(first.Dispose)) { IsBackground = true };
+        ui.Start();
+
+        Assert.True(ui.Join(TimeSpan.FromSeconds(10)), "Dispose hängt auf dem UI-Thread.");
+        Assert.True(File.Exists(data.PathOf("active-job.json")));
+        var (second, _, _) = await StartAsync(data, consent: true);
+        Assert.Equal(startedAt, second.CurrentJobStartedAt);
+        second.Dispose();
+    }
+
+    /// <summary>Runs posted work only on its own thread, once that thread is free again, as the WPF dispatcher does.</summary>
+    sealed class OwnThreadContext : SynchronizationContext
+    {
+        readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> _posted = new();
+
+        public override void Post(SendOrPostCallback callback, object? state) => _posted.Add((callback, state));
+
+        public void Run(Action action)
+        {
+            SetSynchronizationContext(this);
+            action();
+            while (_posted.TryTake(out var work)) work.Item1(work.Item2);
+        }
+    }
+
+    [Fact]
     public async Task AJobThatEndedWhileTheClientWasClosedIsDroppedAndTheNextOneStartsAfresh()
     {
         using var data = new TestData();
