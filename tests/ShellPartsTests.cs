@@ -80,4 +80,32 @@ public class ShellPartsTests
         Assert.Equal(("DAMAGE", ""), (page.OrderType, page.OrderTitle));
         Assert.True(page.IsNewOrder);
     }
+
+    [Fact]
+    public async Task DispatchPlanCanBeSavedOnceTheBoardLoadHasEnded()
+    {
+        using var data = new TestData();
+        var driver = new { id = "mem_1", label = "Max Fahrer", detail = "", status = "AVAILABLE" };
+        var card = new
+        {
+            id = "card_1", contractId = "con_1", assignmentId = "asg_1", lane = "ready", title = "Stahl", sourceCity = "Calais", destinationCity = "Duisburg",
+            cargoName = "Stahl", priority = 50, status = "ASSIGNED", plannedStartAt = "2025-01-15T08:00:00Z", plannedDueAt = "2025-01-15T18:00:00Z",
+            driver, alerts = Array.Empty<object>(), alertSeverity = "NONE"
+        };
+        var none = Array.Empty<object>();
+        var api = new FakeApi().On("GET dispatch/board?companyId=cmp_1", new
+        {
+            lanes = new { planned = none, ready = new[] { card }, underway = none, attention = none, completed = none },
+            resources = new { drivers = new[] { driver }, vehicles = none, trailers = none }, canManage = true, generatedAt = "2025-01-15T07:00:00Z"
+        });
+        var page = new DispatchPageViewModel(await data.SignedInClientAsync(api), Pages.Company());
+        var raisedWhileIdle = false;
+        page.SavePlanCommand.CanExecuteChanged += (_, _) => raisedWhileIdle |= !page.IsBusy;
+
+        await page.RefreshAsync();
+
+        Assert.Equal("card_1", page.SelectedCard?.Id);
+        Assert.True(raisedWhileIdle);
+        Assert.True(page.SavePlanCommand.CanExecute(null));
+    }
 }

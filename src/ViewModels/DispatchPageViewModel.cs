@@ -247,6 +247,9 @@ public sealed class DispatchPageViewModel : PageViewModel, ICancelablePage, IAut
             {
                 _loadCancellation = null;
                 IsBusy = false;
+                // The commands read IsBusy, so they are re-evaluated once it is cleared.
+                SavePlanCommand.RaiseCanExecuteChanged();
+                LinkJobCommand.RaiseCanExecuteChanged();
             }
             cancellation.Dispose();
         }
