@@ -27,6 +27,7 @@ public class TelemetryTests
         Assert.True(fileSeen[1] && fileSeen[^3]);
         Assert.False(File.Exists(data.PathOf("active-job.json")));
         var summary = events[^1].GetProperty("details").GetProperty("summary");
+        Assert.Equal((5400, 5180), (events[0].GetProperty("details").GetProperty("deliveryTimeMinutes").GetInt32(), events[^1].GetProperty("details").GetProperty("gameTimeMinutes").GetInt32()));
         Assert.Equal(98, summary.GetProperty("maximumSpeedKph").GetDouble());
         Assert.Equal(1, summary.GetProperty("metrics").GetProperty("refuelCount").GetInt32());
         Assert.Equal(1, summary.GetProperty("metrics").GetProperty("vehicleWarningCount").GetInt32());

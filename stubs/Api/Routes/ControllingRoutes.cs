@@ -44,7 +44,7 @@ public static class ControllingRoutes
         var config = Config(companyId);
         var fuelPrice = config.D("fuelPricePerLiter");
         var recurring = RecurringCosts.Sum(key => config.D(key));
-        decimal JobCost(JsonObject job) => Math.Round(job.D("fuelLiters") * fuelPrice + job.D("costs") + job.D("fineCost"), 2);
+        decimal JobCost(JsonObject job) => Math.Round(job.D("fuelLiters") * fuelPrice + job.D("costs") + job.D("fineCost") + job.D("cancellationPenalty"), 2);
 
         // Fixed costs count for months that have begun; workshop bills and posted payroll in the
         // month they were booked.

@@ -1,7 +1,8 @@
 // Stand-in for the company's backend API: the company account. The bookings are derived on every
-// read from the finished jobs (income, fuel at the company's diesel price, route costs, fines) and
-// the completed workshop orders; a reversal is stored in "financeTransactions" as a STORNO booking
-// that points at the booking it reverses, which then reads as REVERSED.
+// read from the finished jobs (income, fuel at the company's diesel price, route costs, fines,
+// cancellation penalties), the completed workshop orders and the posted payroll runs; a reversal is
+// stored in "financeTransactions" as a STORNO booking that points at the booking it reverses, which
+// then reads as REVERSED.
 namespace Pelretia.Telemetry.Stubs.Backend;
 
 public static class FinanceRoutes
@@ -76,24 +77,23 @@ public static class FinanceRoutes
             derived.Add(Booking($"tx_{job.S("id")}_fuel", "DEBIT", Math.Round(job.D("fuelLiters") * fuelPrice, 2), "FUEL", "Diesel " + route, job, "System"));
             derived.Add(Booking($"tx_{job.S("id")}_route", "DEBIT", job.D("costs"), "TOLL", "Maut und Fähren " + route, job, "System"));
             derived.Add(Booking($"tx_{job.S("id")}_fine", "DEBIT", job.D("fineCost"), "FINE", "Bußgeld " + route, job, "System"));
+            derived.Add(Booking($"tx_{job.S("id")}_penalty", "DEBIT", job.D("cancellationPenalty"), "PENALTY", "Abbruchstrafe " + route, job, "System"));
         }
         foreach (var order in Api.Of("workshopOrders", companyId).Where(order => order.S("status") == "COMPLETED"))
-        {
-            var row = Booking($"tx_{order.S("id")}", "DEBIT", order.D("actualCost"), "MAINTENANCE", "Werkstatt: " + order.S("title"), null, order.S("workshopName") ?? "Werkstatt");
-            row["createdAt"] = order.S("completedAt");
-            row["postedAt"] = order.S("completedAt");
-            derived.Add(row);
-        }
+            derived.Add(Booking($"tx_{order.S("id")}", "DEBIT", order.D("actualCost"), "MAINTENANCE", "Werkstatt: " + order.S("title"), null, order.S("workshopName") ?? "Werkstatt", order.S("completedAt")));
+        foreach (var run in Api.Of("payrollRuns", companyId).Where(run => run.S("status") == "POSTED"))
+            derived.Add(Booking($"tx_{run.S("id")}", "DEBIT", run.D("totalNet"), "PAYROLL", "Fahrerabrechnung " + run.S("period"), null, run.S("postedBy") ?? "System", run.S("postedAt")));
         var stored = Api.Of("financeTransactions", companyId).ToList();
         var reversed = stored.Select(row => row.S("reverses")).ToHashSet();
         foreach (var row in derived.Where(row => reversed.Contains(row.S("id")))) row["status"] = "REVERSED";
         return derived.Where(row => row.D("amount") > 0).Concat(stored).ToList();
     }
 
-    private static JsonObject Booking(string id, string direction, decimal amount, string category, string description, JsonObject? job, string author) => new()
+    /// <summary>A job's booking is dated when the job ended, any other at the given time.</summary>
+    private static JsonObject Booking(string id, string direction, decimal amount, string category, string description, JsonObject? job, string author, string? at = null) => new()
     {
         ["id"] = id, ["direction"] = direction, ["status"] = "POSTED", ["amount"] = amount, ["category"] = category, ["description"] = description,
-        ["receiptRef"] = job is null ? id.ToUpperInvariant() : "JOB-" + job.S("id"), ["postedAt"] = job.S("endedAt"), ["createdAt"] = job.S("endedAt"),
+        ["receiptRef"] = job is null ? id.ToUpperInvariant() : "JOB-" + job.S("id"), ["postedAt"] = at ?? job.S("endedAt"), ["createdAt"] = at ?? job.S("endedAt"),
         ["jobId"] = job.S("id"), ["author"] = author
     };
 }

@@ -1,7 +1,8 @@
 // Stand-in for the company's backend API: the desktop client's telemetry. A device registers its
 // key once per user; uploaded events are checked against that key and kept in "telemetryEvents"
 // (the rows of a job's timeline), and they keep the company's job row: JOB_STARTED opens a
-// RECORDING job, costs add up, JOB_DELIVERED completes it and JOB_CANCELLED aborts it.
+// RECORDING job, costs add up, JOB_DELIVERED completes it (on time when the game clock has not passed
+// the job's deadline) and JOB_CANCELLED aborts it with its penalty.
 using System.Security.Cryptography;
 using System.Text;
 
@@ -81,7 +82,7 @@ public static class TelemetryRoutes
                 ["plannedDistanceKm"] = details.D("plannedDistanceKm"), ["riskLevel"] = "NONE", ["lastTelemetryAt"] = payload.S("occurredAt"),
                 ["sourceLabel"] = null, ["costs"] = 0, ["fineCost"] = 0, ["game"] = payload.S("game"), ["deviceId"] = deviceId
             };
-            row.Copy(details!.AsObject(), "jobMarket", "sourceCompany", "destinationCompany", "cargoWeightKg", "truckName", "trailerName", "clientVersion");
+            row.Copy(details!.AsObject(), "jobMarket", "sourceCompany", "destinationCompany", "cargoWeightKg", "truckName", "trailerName", "clientVersion", "deliveryTimeMinutes");
             Api.Table("jobs").Add(row);
             return;
         }
@@ -103,7 +104,9 @@ public static class TelemetryRoutes
         job["fuelLiters"] = summary?["metrics"].D("fuelUsedLiters") ?? 0;
         job["income"] = details.D("deliveredRevenue");
         job["damagePercent"] = Math.Round(summary.D("cargoDamage") * 100, 1);
-        job["onTime"] = type == "JOB_DELIVERED";
+        job["cancellationPenalty"] = details.D("cancellationPenalty");
+        // Both are the game's clock in minutes: the deadline from the job's start, the time of delivery.
+        job["onTime"] = type == "JOB_DELIVERED" && details.D("gameTimeMinutes") <= job.D("deliveryTimeMinutes");
         job["summary"] = summary?.DeepClone();
     }
 }
