@@ -93,15 +93,15 @@ public class TelemetryTests
     /// <summary>Runs posted work only on its own thread, once that thread is free again, as the WPF dispatcher does.</summary>
     sealed class OwnThreadContext : SynchronizationContext
     {
-        readonly System.Collections.Concurrent.BlockingCollection<(SendOrPostCallback, object?)> _posted = new();
+        readonly System.Collections.Concurrent.ConcurrentQueue<(SendOrPostCallback, object?)> _posted = new();
 
-        public override void Post(SendOrPostCallback callback, object? state) => _posted.Add((callback, state));
+        public override void Post(SendOrPostCallback callback, object? state) => _posted.Enqueue((callback, state));
 
         public void Run(Action action)
         {
             SetSynchronizationContext(this);
             action();
-            while (_posted.TryTake(out var work)) work.Item1(work.Item2);
+            while (_posted.TryDequeue(out var work)) work.Item1(work.Item2);
         }
     }
 
