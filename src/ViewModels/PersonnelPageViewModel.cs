@@ -358,6 +358,7 @@ public sealed class PersonnelPageViewModel : PageViewModel, IAutoRefreshPage
         var selectedPlanId = SelectedPlan?.MemberId;
         var selectedPayrollId = SelectedPayrollItem?.MemberId;
         var selectedAbsenceId = SelectedAbsence?.Id;
+        var selectedAbsenceMemberId = SelectedAbsenceMember?.MemberId;
         var overview = await _api.GetAsync<PersonnelOverview>(
             $"personnel/overview?companyId={Uri.EscapeDataString(company.Id)}&period={Uri.EscapeDataString(SelectedMonth)}");
         _overview = overview;
@@ -375,15 +376,17 @@ public sealed class PersonnelPageViewModel : PageViewModel, IAutoRefreshPage
         // states, which then already see the new CanManage, CanApprove and payroll items.
         Run = overview.Run;
 
-        // Auto-refresh runs every 60 seconds, so it must not copy the selected plan into the edit
-        // fields, or unsaved edits would be overwritten. The flag is reset in finally so an
-        // exception cannot leave later selections suppressed.
-        _suppressPlanApply = !applyPlan;
+        // Auto-refresh runs every 60 seconds, so it must not copy the still selected plan into the
+        // edit fields, or unsaved edits would be overwritten. A fallback to another plan is copied,
+        // so the fields never show one driver's values under another. The flag is reset in finally
+        // so an exception cannot leave later selections suppressed.
+        var reselectedPlan = Plans.FirstOrDefault(plan => plan.MemberId == selectedPlanId);
+        _suppressPlanApply = !applyPlan && reselectedPlan is not null;
         try
         {
             // Reselects by MemberId because the reloaded items are new instances. Falls back to
             // the first plan, or null when there are no plans.
-            SelectedPlan = Plans.FirstOrDefault(plan => plan.MemberId == selectedPlanId) ?? Plans.FirstOrDefault();
+            SelectedPlan = reselectedPlan ?? Plans.FirstOrDefault();
         }
         finally
         {
@@ -402,9 +405,10 @@ public sealed class PersonnelPageViewModel : PageViewModel, IAutoRefreshPage
         // There is no fallback to the first absence, so approve and cancel stay disabled until the
         // user picks one explicitly.
         SelectedAbsence = Absences.FirstOrDefault(item => item.Id == selectedAbsenceId);
-        // Defaults the absence form to the signed-in member's own plan entry when it is listed,
-        // otherwise to the first plan.
-        SelectedAbsenceMember = Plans.FirstOrDefault(plan => plan.MemberId == overview.OwnMemberId) ?? Plans.FirstOrDefault();
+        // Keeps the member picked in the absence form while it is listed. Otherwise defaults to the
+        // signed-in member's own plan entry when it is listed, else to the first plan.
+        SelectedAbsenceMember = Plans.FirstOrDefault(plan => plan.MemberId == selectedAbsenceMemberId)
+            ?? Plans.FirstOrDefault(plan => plan.MemberId == overview.OwnMemberId) ?? Plans.FirstOrDefault();
         // Raised once more after all selections and _overview are set, because CanExport and the
         // absence commands depend on state that changed after the Run setter fired.
         RaiseCommandStates();
