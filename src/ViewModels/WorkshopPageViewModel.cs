@@ -137,8 +137,9 @@ public sealed partial class WorkshopPageViewModel : PageViewModel, IAutoRefreshP
             if (SetProperty(ref _selectedAsset, value))
             {
                 // Prefills only while the editor holds a new order, so picking an asset never
-                // overwrites the odometer of an order being edited.
-                if (value is not null && SelectedOrder is null)
+                // overwrites the odometer of an order being edited. An auto-refresh that re-selects
+                // the same asset suppresses it too, so typed odometer values survive.
+                if (value is not null && SelectedOrder is null && !_suppressOrderApply)
                 {
                     OrderOdometerKm = value.OdometerKm;
                     // The next due odometer is the current reading plus the interval, with a floor
@@ -434,8 +435,18 @@ public sealed partial class WorkshopPageViewModel : PageViewModel, IAutoRefreshP
         Replace(CostLeaders, overview.CostLeaders);
 
         // If the previously selected asset no longer exists, the first asset is selected instead.
-        // It is null only when the company has no assets.
-        SelectedAsset = Assets.FirstOrDefault(item => item.Id == selectedAssetId) ?? Assets.FirstOrDefault();
+        // It is null only when the company has no assets. Only that fallback prefills the editor on
+        // an auto-refresh.
+        var reselectedAsset = Assets.FirstOrDefault(item => item.Id == selectedAssetId);
+        _suppressOrderApply = !applyOrder && reselectedAsset is not null;
+        try
+        {
+            SelectedAsset = reselectedAsset ?? Assets.FirstOrDefault();
+        }
+        finally
+        {
+            _suppressOrderApply = false;
+        }
 
         // Auto-refresh re-selects the same order without copying its server values into the
         // editor, so text the user is typing survives the 45-second refresh. A manual refresh sets
