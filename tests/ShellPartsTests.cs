@@ -82,6 +82,56 @@ public class ShellPartsTests
     }
 
     [Fact]
+    public async Task WorkshopAutoRefreshKeepsTheOdometerTypedForANewOrder()
+    {
+        using var data = new TestData();
+        var odometer = 100000;
+        var none = Array.Empty<object>();
+        var api = new FakeApi().On("GET workshop/overview?companyId=cmp_1", _ => new
+        {
+            canManage = true, currency = "EUR", summary = new { open = 0 },
+            assets = new[] { new { assetType = "TRUCK", id = "veh_1", label = "LKW 01", odometerKm = odometer, status = "AVAILABLE", assignedMemberId = "mem_1" } },
+            orders = none, schedules = none, deadlines = none, costLeaders = none
+        });
+        var page = new WorkshopPageViewModel(await data.SignedInClientAsync(api), Pages.Company());
+
+        await page.RefreshAsync();
+        Assert.Equal(100000m, page.OrderOdometerKm);
+        page.OrderOdometerKm = 100020;
+        odometer = 100050;
+        await page.AutoRefreshAsync();
+
+        Assert.Equal(100020m, page.OrderOdometerKm);
+    }
+
+    [Fact]
+    public async Task PersonnelAutoRefreshKeepsTheAbsenceDriverAndFillsTheFormForAFallbackPlan()
+    {
+        using var data = new TestData();
+        static object Plan(string memberId, decimal fixedMonthly) => new
+        {
+            memberId, displayName = memberId, memberStatus = "ACTIVE", title = "Fahrer", model = "FIXED", fixedMonthly,
+            economyThresholdLPer100Km = 35, isActive = true
+        };
+        var plans = new[] { Plan("m1", 1000), Plan("m2", 2000), Plan("m3", 3000) };
+        var api = new FakeApi().On("GET personnel/overview?companyId=cmp_1&period=2099-01", _ => new
+        {
+            period = new { key = "2099-01", label = "Januar 2099" }, currency = "EUR", canViewAll = true, canManage = true, canApprove = true,
+            ownMemberId = "m1", plans, ranking = Array.Empty<object>(), absences = Array.Empty<object>()
+        });
+        var page = new PersonnelPageViewModel(await data.SignedInClientAsync(api), Pages.Company(), new PersonnelReportService()) { SelectedMonth = "2099-01" };
+
+        await page.RefreshAsync();
+        page.SelectedPlan = page.Plans[1];
+        page.SelectedAbsenceMember = page.Plans[2];
+        plans = [plans[0], plans[2]];
+        await page.AutoRefreshAsync();
+
+        Assert.Equal(("m1", 1000m), (page.SelectedPlan?.MemberId, page.FixedMonthly));
+        Assert.Equal("m3", page.SelectedAbsenceMember?.MemberId);
+    }
+
+    [Fact]
     public async Task DispatchPlanCanBeSavedOnceTheBoardLoadHasEnded()
     {
         using var data = new TestData();
