@@ -52,6 +52,22 @@ public class AuthTests
     }
 
     [Fact]
+    public async Task ACancelledRefreshKeepsTheSession()
+    {
+        using var data = new TestData();
+        using var cancellation = new CancellationTokenSource();
+        var api = new FakeApi()
+            .On("GET companies", FakeApi.Json(HttpStatusCode.Unauthorized, new { error = new { message = "abgelaufen" } }))
+            .On("POST auth/desktop/refresh", _ => { cancellation.Cancel(); return TestData.Tokens(2); });
+        var client = await data.SignedInClientAsync(api);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => client.GetAsync<object[]>("companies", cancellation.Token));
+
+        Assert.True(client.IsAuthenticated);
+        Assert.Equal("refresh-1", (await data.Sessions().ReadAsync())!.RefreshToken);
+    }
+
+    [Fact]
     public async Task SignOutClearsLocallyAndRevokesTheRefreshToken()
     {
         using var data = new TestData();

@@ -192,7 +192,8 @@ public sealed class DesktopApiClient : IDisposable
             await _sessionStore.SaveAsync(_session, cancellationToken);
             return true;
         }
-        catch
+        // A cancelled caller is no failed refresh: the session stays and the cancellation goes on.
+        catch when (!cancellationToken.IsCancellationRequested)
         {
             ClearSession();
             return false;
@@ -210,9 +211,8 @@ public sealed class DesktopApiClient : IDisposable
     }
 
     /// <summary>
-    /// Expects a body shaped like {"error":{"message":...,"code":...}}. Only JsonException falls
-    /// back to the status-only message; a JSON body without "error" or "message" makes GetProperty
-    /// throw KeyNotFoundException, which this method does not catch.
+    /// Expects a body shaped like {"error":{"message":...,"code":...}}. A body that is no JSON, or
+    /// JSON without "error" or "message", falls back to the status-only message.
     /// </summary>
     private static async Task<DesktopApiException> ReadErrorAsync(HttpResponseMessage response, CancellationToken cancellationToken)
     {
@@ -223,7 +223,7 @@ public sealed class DesktopApiClient : IDisposable
             var error = document.RootElement.GetProperty("error");
             return new DesktopApiException(error.GetProperty("message").GetString() ?? "Die Anfrage wurde abgelehnt.", (int)response.StatusCode, error.TryGetProperty("code", out var code) ? code.GetString() : null);
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or KeyNotFoundException)
         {
             return new DesktopApiException($"Der Server antwortete mit HTTP {(int)response.StatusCode}.", (int)response.StatusCode);
         }
