@@ -415,7 +415,11 @@ public sealed class SystemDiagnosticsService
         int maximumCharacters,
         CancellationToken cancellationToken)
     {
-        var content = await File.ReadAllTextAsync(path, cancellationToken);
+        // ReadWrite sharing lets the file be read while its writer, such as the running game, keeps
+        // it open.
+        await using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        using var reader = new StreamReader(file);
+        var content = await reader.ReadToEndAsync(cancellationToken);
         // The range operator keeps the last maximumCharacters characters. The cut can fall in the
         // middle of a line.
         return content.Length <= maximumCharacters
