@@ -216,6 +216,8 @@ public sealed class DispatchPageViewModel : PageViewModel, ICancelablePage, IAut
                 var refreshed = AllCards(Board).FirstOrDefault(card => card.Id == selectedId);
                 if (refreshed is not null)
                     SelectCard(refreshed);
+                else
+                    SelectedCard = null;
             }
             // If no card was kept, the first card in lane order Attention, Underway, Ready,
             // Planned is picked. Completed cards are never auto-selected; an empty board leaves
