@@ -6,7 +6,7 @@ using static Pelretia.Telemetry.Tests.Pages;
 
 namespace Pelretia.Telemetry.Tests;
 
-public class Pages2Tests
+public class FleetFinanceAndCommunityPageTests
 {
     const string SaveSlot = "Euro Truck Simulator 2/profiles/4D6178/save/autosave";
 

@@ -5,7 +5,7 @@ using static Pelretia.Telemetry.Tests.Pages;
 
 namespace Pelretia.Telemetry.Tests;
 
-public class Pages1Tests
+public class JobsCompanyAndMemberPageTests
 {
     static object Job(string id, string status) => new
     {

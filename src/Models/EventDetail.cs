@@ -5,24 +5,6 @@ using System.Text.Json.Serialization;
 
 namespace Pelretia.Telemetry.Models;
 
-public sealed record FinanceSummary(
-    [property: JsonPropertyName("currency")] string Currency,
-    [property: JsonPropertyName("balance")] decimal Balance,
-    [property: JsonPropertyName("income")] decimal Income,
-    [property: JsonPropertyName("expenses")] decimal Expenses,
-    [property: JsonPropertyName("fines")] decimal Fines,
-    [property: JsonPropertyName("isSimulation")] bool IsSimulation)
-{
-    /// <summary>
-    /// N2 follows the current culture, and Currency is appended unchanged. Under en-US, 1234.5 with
-    /// "EUR" gives "1,234.50 EUR".
-    /// </summary>
-    public string BalanceText => $"{Balance:N2} {Currency}";
-    public string IncomeText => $"{Income:N2} {Currency}";
-    public string ExpensesText => $"{Expenses:N2} {Currency}";
-    public string FinesText => $"{Fines:N2} {Currency}";
-}
-
 public sealed record EventDetail(
     [property: JsonPropertyName("id")] string Id,
     [property: JsonPropertyName("name")] string Name,
