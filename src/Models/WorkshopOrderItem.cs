@@ -38,33 +38,33 @@ namespace Pelretia.Telemetry.Models;
 /// die rein präsentationsbezogen sind.
 /// </remarks>
 public sealed record WorkshopOrderItem(
-    [property: JsonPropertyName("id")] String Id,
-    [property: JsonPropertyName("assetId")] String AssetId,
-    [property: JsonPropertyName("assetType")] String? AssetType,
-    [property: JsonPropertyName("assetLabel")] String AssetLabel,
-    [property: JsonPropertyName("scheduleId")] String? ScheduleId,
-    [property: JsonPropertyName("scheduleTitle")] String? ScheduleTitle,
-    [property: JsonPropertyName("type")] String Type,
-    [property: JsonPropertyName("status")] String Status,
-    [property: JsonPropertyName("priority")] String Priority,
-    [property: JsonPropertyName("title")] String Title,
-    [property: JsonPropertyName("description")] String? Description,
-    [property: JsonPropertyName("workshopName")] String? WorkshopName,
-    [property: JsonPropertyName("odometerKm")] Decimal? OdometerKm,
-    [property: JsonPropertyName("estimatedCost")] Decimal? EstimatedCost,
-    [property: JsonPropertyName("actualCost")] Decimal? ActualCost,
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("assetId")] string AssetId,
+    [property: JsonPropertyName("assetType")] string? AssetType,
+    [property: JsonPropertyName("assetLabel")] string AssetLabel,
+    [property: JsonPropertyName("scheduleId")] string? ScheduleId,
+    [property: JsonPropertyName("scheduleTitle")] string? ScheduleTitle,
+    [property: JsonPropertyName("type")] string Type,
+    [property: JsonPropertyName("status")] string Status,
+    [property: JsonPropertyName("priority")] string Priority,
+    [property: JsonPropertyName("title")] string Title,
+    [property: JsonPropertyName("description")] string? Description,
+    [property: JsonPropertyName("workshopName")] string? WorkshopName,
+    [property: JsonPropertyName("odometerKm")] decimal? OdometerKm,
+    [property: JsonPropertyName("estimatedCost")] decimal? EstimatedCost,
+    [property: JsonPropertyName("actualCost")] decimal? ActualCost,
     [property: JsonPropertyName("plannedAt")] DateTimeOffset? PlannedAt,
     [property: JsonPropertyName("dueAt")] DateTimeOffset? DueAt,
     [property: JsonPropertyName("startedAt")] DateTimeOffset? StartedAt,
     [property: JsonPropertyName("completedAt")] DateTimeOffset? CompletedAt,
     [property: JsonPropertyName("reportedAt")] DateTimeOffset ReportedAt,
-    [property: JsonPropertyName("reportedBy")] String ReportedBy,
-    [property: JsonPropertyName("dueState")] String DueState)
+    [property: JsonPropertyName("reportedBy")] string ReportedBy,
+    [property: JsonPropertyName("dueState")] string DueState)
 {
     /// <summary>
     /// Deutscher Bezeichner der Vorgangsart für die UI-Anzeige.
     /// </summary>
-    public String TypeLabel =>
+    public string TypeLabel =>
         Type switch
         {
             "MAINTENANCE" => "Wartung",
@@ -77,7 +77,7 @@ public sealed record WorkshopOrderItem(
     /// <summary>
     /// Deutscher Bezeichner des Lebenszyklus.
     /// </summary>
-    public String StatusLabel =>
+    public string StatusLabel =>
         Status switch
         {
             "REPORTED" => "Gemeldet",
@@ -91,7 +91,7 @@ public sealed record WorkshopOrderItem(
     /// <summary>
     /// Deutscher Bezeichner der Priorität.
     /// </summary>
-    public String PriorityLabel =>
+    public string PriorityLabel =>
         Priority switch
         {
             "LOW" => "Niedrig",
@@ -106,7 +106,7 @@ public sealed record WorkshopOrderItem(
     /// Abgeschlossen → Grün, in Werkstatt → Blau, Storniert → Grau,
     /// kritisch → kräftiges Rot, überfällig → Rot, alles andere Gelb.
     /// </summary>
-    public String StatusColor =>
+    public string StatusColor =>
         Status switch
         {
             "COMPLETED" => "#42D77D", // Grün
@@ -121,16 +121,16 @@ public sealed record WorkshopOrderItem(
     /// Anzeigefertiger Kostentext: tatsächliche Kosten bevorzugt,
     /// Kostenvoranschlag als Fallback. Ein Gedankenstrich bei unbekannten Kosten.
     /// </summary>
-    public String CostText =>
-        this.ActualCost is { } actual ? $"{actual:N2}"
-        : this.EstimatedCost is { } estimate ? $"ca. {estimate:N2}"
+    public string CostText =>
+        ActualCost is { } actual ? $"{actual:N2}"
+        : EstimatedCost is { } estimate ? $"ca. {estimate:N2}"
         : "–";
 
     /// <summary>
     /// Anzeigefertiger Fälligkeitstext; „Kein Fälligkeitsdatum“, falls kein
     /// Fälligkeitsdatum gesetzt ist.
     /// </summary>
-    public String DueText =>
-        this.DueAt is { } due ? $"Fällig {due.LocalDateTime:d}"
+    public string DueText =>
+        DueAt is { } due ? $"Fällig {due.LocalDateTime:d}"
         : "Kein Fälligkeitsdatum";
 }

@@ -1,11 +1,12 @@
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 
 namespace Pelretia.Telemetry.Services;
 
 public sealed class DeviceCredentialStore(SecureTokenStore secureStore)
 {
-    private static readonly System.Text.Json.JsonSerializerOptions JsonOptions = new(System.Text.Json.JsonSerializerDefaults.Web);
+    private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private DeviceCredentialBundle? _bundle;
 
     public async Task<DeviceCredential?> GetAsync(string userId, CancellationToken cancellationToken = default)
@@ -28,7 +29,7 @@ public sealed class DeviceCredentialStore(SecureTokenStore secureStore)
         var bundle = await LoadAsync(cancellationToken);
         bundle.Accounts[credential.UserId] = credential;
         // The whole bundle, including the installation key, is rewritten on every save.
-        await secureStore.SaveAsync(System.Text.Json.JsonSerializer.Serialize(bundle, JsonOptions), cancellationToken);
+        await secureStore.SaveAsync(JsonSerializer.Serialize(bundle, JsonOptions), cancellationToken);
     }
 
     private async Task<DeviceCredentialBundle> LoadAsync(CancellationToken cancellationToken)
@@ -39,13 +40,13 @@ public sealed class DeviceCredentialStore(SecureTokenStore secureStore)
         try
         {
             var json = await secureStore.ReadAsync(cancellationToken);
-            _bundle = json is null ? null : System.Text.Json.JsonSerializer.Deserialize<DeviceCredentialBundle>(json, JsonOptions);
+            _bundle = json is null ? null : JsonSerializer.Deserialize<DeviceCredentialBundle>(json, JsonOptions);
         }
         catch (CryptographicException)
         {
             secureStore.Delete();
         }
-        catch (System.Text.Json.JsonException)
+        catch (JsonException)
         {
             secureStore.Delete();
         }

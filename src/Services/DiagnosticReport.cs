@@ -1,5 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Pelretia.Telemetry.Services;
 
@@ -20,6 +21,6 @@ public sealed record DiagnosticReport(
 /// server's readiness reply is read.
 /// </summary>
 public sealed record ApiReadyStatus(
-    [property: System.Text.Json.Serialization.JsonPropertyName("status")] string Status,
-    [property: System.Text.Json.Serialization.JsonPropertyName("apiVersion")] string ApiVersion,
-    [property: System.Text.Json.Serialization.JsonPropertyName("checks")] IReadOnlyDictionary<string, string> Checks);
+    [property: JsonPropertyName("status")] string Status,
+    [property: JsonPropertyName("apiVersion")] string ApiVersion,
+    [property: JsonPropertyName("checks")] IReadOnlyDictionary<string, string> Checks);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 
 namespace Pelretia.Telemetry.Services;
@@ -127,7 +128,7 @@ public sealed partial class ScsPluginInstallationService
         {
             var libraries = Path.Combine(steamPath, "steamapps", "libraryfolders.vdf");
             if (!File.Exists(libraries)) continue;
-            foreach (System.Text.RegularExpressions.Match match in SteamPathRegex().Matches(File.ReadAllText(libraries)))
+            foreach (Match match in SteamPathRegex().Matches(File.ReadAllText(libraries)))
             {
                 // The file stores backslashes doubled, so "D:\\Games" becomes "D:\Games" before
                 // the existence check.
@@ -138,6 +139,6 @@ public sealed partial class ScsPluginInstallationService
         return result;
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex("\"path\"\\s+\"([^\"]+)\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex SteamPathRegex();
+    [GeneratedRegex("\"path\"\\s+\"([^\"]+)\"", RegexOptions.IgnoreCase)]
+    private static partial Regex SteamPathRegex();
 }

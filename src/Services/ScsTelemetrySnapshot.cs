@@ -1,7 +1,7 @@
 namespace Pelretia.Telemetry.Services;
 
 /// <summary>
-/// Neměnný snapshot telemetrie ze hry (stav hry, job, vozidlo, náklady).
+/// Immutable telemetry snapshot from the game (game state, job, vehicle, costs).
 /// </summary>
 public sealed record ScsTelemetrySnapshot(
     // Identity & lifecycle
@@ -20,7 +20,7 @@ public sealed record ScsTelemetrySnapshot(
     bool Ferry,
     bool Train,
 
-    // Cíle a firmy
+    // Destinations and companies
     string SourceCity,
     string DestinationCity,
     string SourceCompany,
@@ -30,13 +30,13 @@ public sealed record ScsTelemetrySnapshot(
     string TruckName,
     string TrailerName,
 
-    // Navigace
+    // Navigation
     double PlannedDistanceKm,
     double NavigationDistanceKm,
     double NavigationTimeSeconds,
     double LocalTimeScale,
 
-    // Geometrie
+    // Odometer
     double OdometerKm,
 
     // Live
@@ -47,7 +47,7 @@ public sealed record ScsTelemetrySnapshot(
     double TrailerDamage,
     double CargoDamage,
 
-    // Souřadnice
+    // Coordinates
     double X,
     double Y,
     double Z,
@@ -61,23 +61,23 @@ public sealed record ScsTelemetrySnapshot(
     decimal TrainCost,
     double DeliveredDistanceKm,
 
-    // Truck identita
+    // Truck identity
     string TruckBrandId = "",
     string TruckBrand = "",
     string TruckId = "",
     string TruckLicensePlate = "",
 
-    // Spotřeba
+    // Consumption
     double FuelCapacityLiters = 0d,
     double FuelAverageConsumptionLitersPer100Km = 0d,
     double FuelRangeKm = 0d,
     double AdBlueLiters = 0d,
 
-    // Otáčky motoru
+    // Engine speed
     double EngineRpm = 0d,
     double EngineRpmMax = 0d,
 
-    // Stav vozidla & řízení
+    // Vehicle state & controls
     int GearDashboard = 0,
     int RetarderLevel = 0,
     bool EngineEnabled = false,
@@ -99,7 +99,7 @@ public sealed record ScsTelemetrySnapshot(
     double WearChassis = 0d,
     double WearWheels = 0d,
 
-    // Varovné lampy
+    // Warning lamps
     bool FuelWarning = false,
     bool AdBlueWarning = false,
     bool AirPressureWarning = false,
@@ -109,7 +109,7 @@ public sealed record ScsTelemetrySnapshot(
     bool BatteryVoltageWarning = false,
     bool HazardLights = false,
 
-    // Čas, pokuty, strategie
+    // Time, fines, strategy
     int RestStopMinutes = 0,
     uint GameTimeMinutes = 0u,
     uint DeliveryTimeMinutes = 0u,

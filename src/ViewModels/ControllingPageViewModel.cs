@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Text.Json;
 using Pelretia.Telemetry.Models;
 using Pelretia.Telemetry.Services;
@@ -47,14 +48,14 @@ public sealed class ControllingPageViewModel : PageViewModel, IAutoRefreshPage
         _reports = reports;
         // The month key uses the "yyyy-MM" invariant format, for example "2024-03", so it matches
         // the keys in Months and the month query parameter whatever the user's culture.
-        _selectedMonth = DateTime.UtcNow.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture);
+        _selectedMonth = DateTime.UtcNow.ToString("yyyy-MM", CultureInfo.InvariantCulture);
         // Lists the current month plus the 17 before it, newest first. Only the display label
         // follows the current culture; the key stays invariant.
         Months = Enumerable.Range(0, 18)
             .Select(offset => DateTime.UtcNow.AddMonths(-offset))
             .Select(month => new ControllingMonthOption(
-                month.ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture),
-                month.ToString("MMMM yyyy", System.Globalization.CultureInfo.CurrentCulture)))
+                month.ToString("yyyy-MM", CultureInfo.InvariantCulture),
+                month.ToString("MMMM yyyy", CultureInfo.CurrentCulture)))
             .ToArray();
         RefreshCommand = new AsyncRelayCommand(RefreshAsync);
         // Saving is only offered when the last overview reported CanManage. The CanManage setter

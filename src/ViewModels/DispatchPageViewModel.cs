@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Globalization;
 using Pelretia.Telemetry.Models;
 using Pelretia.Telemetry.Services;
 using System.Text.Json;
@@ -273,8 +274,8 @@ public sealed class DispatchPageViewModel : PageViewModel, ICancelablePage, IAut
         AssignTrailer = card.Trailer is not null;
         PlannedStartDate = card.PlannedStartAt.LocalDateTime.Date;
         PlannedDueDate = card.PlannedDueAt.LocalDateTime.Date;
-        PlannedStartTime = card.PlannedStartAt.LocalDateTime.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
-        PlannedDueTime = card.PlannedDueAt.LocalDateTime.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture);
+        PlannedStartTime = card.PlannedStartAt.LocalDateTime.ToString("HH:mm", CultureInfo.InvariantCulture);
+        PlannedDueTime = card.PlannedDueAt.LocalDateTime.ToString("HH:mm", CultureInfo.InvariantCulture);
         DispatcherNote = card.DispatcherNote ?? string.Empty;
         Priority = card.Priority;
         LinkTargets.Clear();
@@ -367,7 +368,7 @@ public sealed class DispatchPageViewModel : PageViewModel, ICancelablePage, IAut
     {
         if (!date.HasValue
             || !TimeSpan.TryParseExact(timeText.Trim(), @"hh\:mm",
-                System.Globalization.CultureInfo.InvariantCulture, out var time))
+                CultureInfo.InvariantCulture, out var time))
         {
             throw new InvalidOperationException($"{fieldName}: Bitte Datum und Uhrzeit im Format HH:mm eingeben.");
         }

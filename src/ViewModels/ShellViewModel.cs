@@ -4,6 +4,7 @@ using System.Net.Mail;
 using Pelretia.Telemetry.Models;
 using Pelretia.Telemetry.Services;
 using System.Text.Json;
+using System.Windows.Threading;
 
 namespace Pelretia.Telemetry.ViewModels;
 
@@ -16,9 +17,9 @@ public sealed class ShellViewModel : ObservableObject, IDisposable
     private readonly OfflineEventStore _outbox;
     private readonly TelemetryCoordinator _telemetry;
     private readonly UpdateService _updates;
-    private readonly System.Windows.Threading.DispatcherTimer _statusTimer;
-    private readonly System.Windows.Threading.DispatcherTimer _notificationTimer;
-    private readonly System.Windows.Threading.DispatcherTimer _autoRefreshTimer;
+    private readonly DispatcherTimer _statusTimer;
+    private readonly DispatcherTimer _notificationTimer;
+    private readonly DispatcherTimer _autoRefreshTimer;
     private readonly Dictionary<PageViewModel, DateTimeOffset> _lastRefreshByPage = new();
     private PageViewModel? _currentPage;
     private CompanySummary? _selectedCompany;
@@ -139,21 +140,21 @@ public sealed class ShellViewModel : ObservableObject, IDisposable
         RefreshCommand = new AsyncRelayCommand(RefreshCurrentAsync);
         OpenNotificationsCommand = new AsyncRelayCommand(OpenNotificationsAsync);
         ToggleSidebarCommand = new AsyncRelayCommand(ToggleSidebarAsync);
-        _statusTimer = new System.Windows.Threading.DispatcherTimer
+        _statusTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(3)
         };
         _statusTimer.Tick += OnStatusTimerTick;
         _statusTimer.Start();
 
-        _notificationTimer = new System.Windows.Threading.DispatcherTimer
+        _notificationTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(15)
         };
         _notificationTimer.Tick += OnNotificationTimerTick;
         _notificationTimer.Start();
 
-        _autoRefreshTimer = new System.Windows.Threading.DispatcherTimer
+        _autoRefreshTimer = new DispatcherTimer
         {
             Interval = TimeSpan.FromSeconds(1)
         };

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Text.Json;
 using System.Threading.Tasks;
 using Pelretia.Telemetry.Models;
 using Pelretia.Telemetry.Services;
@@ -496,7 +497,7 @@ public sealed partial class WorkshopPageViewModel : PageViewModel, IAutoRefreshP
                 throw new InvalidOperationException("Fahrer können Schäden oder Reparaturbedarf melden.");
             }
 
-            await _api.PostAsync<System.Text.Json.JsonElement>(
+            await _api.PostAsync<JsonElement>(
                 $"workshop/orders?companyId={Uri.EscapeDataString(company.Id)}",
                 new
                 {
@@ -534,7 +535,7 @@ public sealed partial class WorkshopPageViewModel : PageViewModel, IAutoRefreshP
             ValidateOrder();
             var selectedId = SelectedOrder.Id;
 
-            await _api.PatchAsync<System.Text.Json.JsonElement>(
+            await _api.PatchAsync<JsonElement>(
                 $"workshop/orders/{Uri.EscapeDataString(selectedId)}?companyId={Uri.EscapeDataString(company.Id)}",
                 new
                 {
@@ -566,7 +567,7 @@ public sealed partial class WorkshopPageViewModel : PageViewModel, IAutoRefreshP
 
             var selectedId = SelectedOrder.Id;
 
-            await _api.PatchAsync<System.Text.Json.JsonElement>(
+            await _api.PatchAsync<JsonElement>(
                 $"workshop/orders/{Uri.EscapeDataString(selectedId)}?companyId={Uri.EscapeDataString(company.Id)}",
                 new
                 {
@@ -609,7 +610,7 @@ public sealed partial class WorkshopPageViewModel : PageViewModel, IAutoRefreshP
                 throw new InvalidOperationException("Kilometer- oder Monatsintervall muss größer als null sein.");
             }
 
-            await _api.PostAsync<System.Text.Json.JsonElement>(
+            await _api.PostAsync<JsonElement>(
                 $"workshop/schedules?companyId={Uri.EscapeDataString(company.Id)}",
                 new
                 {
@@ -645,7 +646,7 @@ public sealed partial class WorkshopPageViewModel : PageViewModel, IAutoRefreshP
                 throw new InvalidOperationException("Das Fahrzeug des Wartungsplans ist nicht mehr vorhanden.");
             }
 
-            await _api.PostAsync<System.Text.Json.JsonElement>(
+            await _api.PostAsync<JsonElement>(
                 $"workshop/orders?companyId={Uri.EscapeDataString(company.Id)}",
                 new
                 {
@@ -675,7 +676,7 @@ public sealed partial class WorkshopPageViewModel : PageViewModel, IAutoRefreshP
 
             var scheduleId = SelectedSchedule.Id;
 
-            await _api.PatchAsync<System.Text.Json.JsonElement>(
+            await _api.PatchAsync<JsonElement>(
                 $"workshop/schedules/{Uri.EscapeDataString(scheduleId)}?companyId={Uri.EscapeDataString(company.Id)}",
                 new
                 {
@@ -705,7 +706,7 @@ public sealed partial class WorkshopPageViewModel : PageViewModel, IAutoRefreshP
                 throw new InvalidOperationException("Bitte einen Namen für den Fahrzeugtermin angeben.");
             }
 
-            await _api.PostAsync<System.Text.Json.JsonElement>(
+            await _api.PostAsync<JsonElement>(
                 $"workshop/deadlines?companyId={Uri.EscapeDataString(company.Id)}",
                 new
                 {
@@ -732,7 +733,7 @@ public sealed partial class WorkshopPageViewModel : PageViewModel, IAutoRefreshP
             var company = _companyContext.Selected;
             if (company is null || SelectedDeadline is null) return;
 
-            await _api.PatchAsync<System.Text.Json.JsonElement>(
+            await _api.PatchAsync<JsonElement>(
                 $"workshop/deadlines/{Uri.EscapeDataString(SelectedDeadline.Id)}?companyId={Uri.EscapeDataString(company.Id)}",
                 new { status });
 
