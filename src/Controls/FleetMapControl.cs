@@ -182,10 +182,10 @@ public sealed class FleetMapControl : FrameworkElement
 
     private static void DrawGrid(DrawingContext drawingContext, Rect bounds)
     {
-        Pen line = new(Brush("#171C21"), 1), vertical = new(Brush("#111519"), 1);
+        Pen brightPen = new(Brush("#171C21"), 1), dimPen = new(Brush("#111519"), 1);
         // Grid lines alternate between two shades, the even-numbered ones using the brighter pen.
-        for (int i = 1; i < 10; i++) { double x = bounds.Width * i / 10; drawingContext.DrawLine(i % 2 == 0 ? line : vertical, new Point(x, 1), new Point(x, bounds.Height - 1)); }
-        for (int j = 1; j < 6; j++) { double y = bounds.Height * j / 6; drawingContext.DrawLine(j % 2 == 0 ? line : vertical, new Point(1, y), new Point(bounds.Width - 1, y)); }
+        for (int i = 1; i < 10; i++) { double x = bounds.Width * i / 10; drawingContext.DrawLine(i % 2 == 0 ? brightPen : dimPen, new Point(x, 1), new Point(x, bounds.Height - 1)); }
+        for (int j = 1; j < 6; j++) { double y = bounds.Height * j / 6; drawingContext.DrawLine(j % 2 == 0 ? brightPen : dimPen, new Point(1, y), new Point(bounds.Width - 1, y)); }
     }
 
     private static void DrawLegend(DrawingContext drawingContext, Rect bounds)

@@ -33,7 +33,7 @@ public sealed class DesktopApiClient : IDisposable
             DefaultRequestVersion = HttpVersion.Version20,
             DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrLower
         };
-        _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("PELRETIA-Dispatch/1.20.2 (Windows)");
+        _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd($"PELRETIA-Dispatch/{AppInfo.CurrentVersion} (Windows)");
     }
 
     public bool IsAuthenticated => _session is not null;
@@ -58,8 +58,7 @@ public sealed class DesktopApiClient : IDisposable
 
     public async Task<ApiUser> LoginAsync(string email, string password, CancellationToken cancellationToken = default)
     {
-        var device = Environment.MachineName;
-        using var response = await SendRawAsync(HttpMethod.Post, "auth/desktop/login", new { email, password, deviceName = device }, false, cancellationToken);
+        using var response = await SendRawAsync(HttpMethod.Post, "auth/desktop/login", new { email, password, deviceName = Environment.MachineName }, false, cancellationToken);
         var auth = await DeserializeAsync<AuthResponse>(response, cancellationToken);
         _session = new AuthSession(auth.AccessToken, auth.RefreshToken, auth.CsrfToken, auth.User);
         await _sessionStore.SaveAsync(_session, cancellationToken);

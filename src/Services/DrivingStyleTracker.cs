@@ -211,15 +211,15 @@ public sealed class DrivingStyleTracker
         var tripSeconds = _drivingSeconds + _idleSeconds;
         var idleRatio = tripSeconds > 0 ? _idleSeconds / tripSeconds : 0;
         var cruiseRatio = _drivingSeconds > 0 ? _cruiseControlSeconds / _drivingSeconds : 0;
-        var smooth = Score(_harshBrakeCount * 4.0 + _harshSteeringCount * 3.0 + _speedingSeconds / 20.0
+        var comfort = Score(_harshBrakeCount * 4.0 + _harshSteeringCount * 3.0 + _speedingSeconds / 20.0
                            + _vehicleWarningCount * 2.0);
-        var efficiency = Score(_harshAccelerationCount * 3.0 + _idleSeconds / 30.0 + _engineOverRevSeconds / 12.0);
+        var eco = Score(_harshAccelerationCount * 3.0 + _idleSeconds / 30.0 + _engineOverRevSeconds / 12.0);
         var safety = Score(_harshBrakeCount * 4.0 + _harshAccelerationCount * 2.0 + _harshSteeringCount * 3.0);
         // If cruise covers less than a quarter of driving time, the cost is 1 point per 10 minutes
         // of driving, up to 8. For example, 40 minutes without cruise costs 4.
-        var planning = Score(idleRatio * 35.0 + _speedingSeconds / 60.0
+        var efficiency = Score(idleRatio * 35.0 + _speedingSeconds / 60.0
                              + (cruiseRatio >= 0.25 ? 0 : Math.Min(8.0, _drivingSeconds / 600.0)));
-        var overall = (int)Math.Round((smooth + efficiency + safety + planning) / 4.0);
+        var overall = (int)Math.Round((comfort + eco + safety + efficiency) / 4.0);
 
         return new DrivingStyleMetrics(
             _harshBrakeCount,
@@ -235,10 +235,10 @@ public sealed class DrivingStyleTracker
             Math.Round(_fuelUsedLiters, 3),
             Math.Round(_maximumEngineRpm, 1),
             Math.Round(_maximumBrakeTemperature, 1),
-            smooth,
-            efficiency,
+            comfort,
+            eco,
             safety,
-            planning,
+            efficiency,
             overall);
     }
 

@@ -60,10 +60,10 @@ public sealed class OfflineEventStore(string databasePath)
         await using var connection = await OpenAsync(cancellationToken);
         await using var transaction = connection.BeginTransaction();
         await using var command = new SqliteCommand("DELETE FROM outbox WHERE id = $id", connection, transaction);
-        var id = command.Parameters.Add("$id", SqliteType.Text);
-        foreach (var item in ids)
+        var idParameter = command.Parameters.Add("$id", SqliteType.Text);
+        foreach (var id in ids)
         {
-            id.Value = item.ToString();
+            idParameter.Value = id.ToString();
             await command.ExecuteNonQueryAsync(cancellationToken);
         }
         await transaction.CommitAsync(cancellationToken);

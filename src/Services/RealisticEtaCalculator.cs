@@ -49,7 +49,7 @@ public static class RealisticEtaCalculator
 
         // Trips of 20 km or less, or of at most 1800 game seconds, use one uniform scale; longer
         // trips split into start, road and terminal parts.
-        if (remainingDistanceKm <= AtsRoadTimeScale || navigationTimeSeconds <= TerminalGameSeconds * 3.0)
+        if (remainingDistanceKm <= 20.0 || navigationTimeSeconds <= TerminalGameSeconds * 3.0)
         {
             expectedSeconds = navigationTimeSeconds / reportedScale;
         }
@@ -79,13 +79,13 @@ public static class RealisticEtaCalculator
         var variabilityRatio = remainingDistanceKm >= 300.0 ? 0.12
             : remainingDistanceKm >= 80.0 ? 0.15
             : 0.20;
-        if (reportedScale < 10.0 && remainingDistanceKm > AtsRoadTimeScale)
+        if (reportedScale < 10.0 && remainingDistanceKm > 20.0)
         {
             variabilityRatio += 0.03;
         }
 
         // The spread stays between 90 and 600 s; 619.8 s at 150 km gives 0.15 × 619.8 ≈ 93 s.
-        var variability = Math.Clamp(expectedSeconds * variabilityRatio, 90.0, TerminalGameSeconds);
+        var variability = Math.Clamp(expectedSeconds * variabilityRatio, 90.0, 600.0);
         return new RealisticEtaEstimate(
             ToWholeSeconds(expectedSeconds),
             ToWholeSeconds(Math.Max(60.0, expectedSeconds - variability)),

@@ -136,9 +136,7 @@ public sealed class SystemDiagnosticsService
             game?.Name ?? "ETS2/ATS läuft momentan nicht – das ist außerhalb einer Fahrt normal.",
             true));
 
-        var telemetryStatus = _telemetry.Status;
-        var telemetryError = _telemetry.TelemetryError;
-        checks.Add(BuildTelemetryCheck(game?.Name, telemetryStatus.PipeConnected, telemetryError));
+        checks.Add(BuildTelemetryCheck(game?.Name, _telemetry.Status.PipeConnected, _telemetry.TelemetryError));
 
         // The presence of the job file only changes the wording. This check always reports OK.
         var safeJobRestore = File.Exists(Path.Combine(_dataDirectory, "active-job.json"));
@@ -151,8 +149,7 @@ public sealed class SystemDiagnosticsService
             true));
 
         var queue = await _outbox.GetSummaryAsync(cancellationToken);
-        var synchronizationError = _telemetry.SynchronizationError;
-        checks.Add(BuildSynchronizationCheck(queue, synchronizationError, DateTimeOffset.UtcNow));
+        checks.Add(BuildSynchronizationCheck(queue, _telemetry.SynchronizationError, DateTimeOffset.UtcNow));
 
         // apiCompatibility is set before ParseVersion runs. If only the version parse fails, this
         // capability check still runs on the fetched data. It is skipped only when the fetch
@@ -175,7 +172,7 @@ public sealed class SystemDiagnosticsService
         }
 
         // Only the literal statuses "FEHLER" and "WARNUNG" are counted. "MIGRATION", "AKTIV" and
-        // "BEREIT" never raise the error or hint count, even when their check has Passed false.
+        // "BEREIT" never raise the error or hint count, even when their check has IsHealthy false.
         var errors = checks.Count(check => check.Status == "FEHLER");
         var warnings = checks.Count(check => check.Status == "WARNUNG");
         var summary = errors > 0

@@ -55,8 +55,7 @@ public sealed class DashboardPageViewModel : PageViewModel
         {
             // The outbox count and the game status are read before any network call, so they
             // update even if a later request fails.
-            var pending = await _outbox.CountAsync();
-            PendingUploads = pending;
+            PendingUploads = await _outbox.CountAsync();
             GameStatus = DetectGameStatus();
             var company = _companyContext.Selected;
             if (company is not null)

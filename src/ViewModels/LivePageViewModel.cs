@@ -519,15 +519,15 @@ public sealed class LivePageViewModel : PageViewModel, IDisposable
     private void UpdateRuntimeStatus()
     {
         var status = _telemetry.Status;
-        var telemetryInstructionError = status.TelemetryError;
+        var telemetryError = status.TelemetryError;
         // LastError is used as a sync error only when there is no telemetry error, so one failure
         // is not reported under both headings.
         var synchronizationError = status.SynchronizationError
-            ?? (telemetryInstructionError is null ? status.LastError : null);
+            ?? (telemetryError is null ? status.LastError : null);
         PendingEvents = status.PendingEvents;
         TelemetryStatus = status.Message;
         BridgeStatus = status.PipeConnected ? "SCS-Plugin verbunden" : "Warte auf SCS-Plugin";
-        LastTelemetryError = telemetryInstructionError ?? synchronizationError;
+        LastTelemetryError = telemetryError ?? synchronizationError;
         IsSynchronizing = status.IsSynchronizing;
         LastUpload = status.LastUploadAt is { } uploadedAt ? $"Zuletzt {uploadedAt:t}" : "Noch keine Übertragung";
         // Priority: a sync error, then empty queue, then active upload, then pending count.
@@ -540,12 +540,12 @@ public sealed class LivePageViewModel : PageViewModel, IDisposable
                     : $"{status.PendingEvents} Fahrtereignisse warten auf Übertragung";
         // Red for any error, amber while events wait, and green only with an empty queue and no
         // error.
-        ConnectionColor = telemetryInstructionError is not null || synchronizationError is not null
+        ConnectionColor = telemetryError is not null || synchronizationError is not null
             ? "#FF5969"
             : status.PendingEvents > 0 ? "#F4A62A" : "#42D77D";
         // The telemetry error outranks the upload error, which outranks sync progress. The label
         // and the colour above must keep the same error rules to stay consistent.
-        ConnectionLabel = telemetryInstructionError is not null
+        ConnectionLabel = telemetryError is not null
             ? "LOKALE TELEMETRIE GESTÖRT"
             : synchronizationError is not null
                 ? $"UPLOAD GESTÖRT · {status.PendingEvents} LOKAL GESPEICHERT"

@@ -40,7 +40,7 @@ public sealed class SettingsPageViewModel : PageViewModel
     private double _updateProgressPercent;
     private string _updateProgressLabel = "0 %";
     private string _updatePhase = "Update wird vorbereitet";
-    private string _updateTargetVersion = "1.20.2";
+    private string _updateTargetVersion = AppInfo.CurrentVersion;
     private CancellationTokenSource? _updateCancellation;
     private UpdateManifest? _availableUpdate;
     private UpdateProgressWindow? _updateProgressWindow;
@@ -509,15 +509,13 @@ public sealed class SettingsPageViewModel : PageViewModel
             UpdatePhase = update.Message;
             if (update.Percent is { } percent)
             {
-                // Copies the pattern-matched value. When a percent is present, TotalBytes is
-                // dereferenced with !.Value, so this branch relies on the progress report giving a
-                // total whenever it gives a percent.
-                var nonNullablePercent = percent;
-                UpdateProgressPercent = nonNullablePercent;
+                // When a percent is present, TotalBytes is dereferenced with !.Value, so this branch
+                // relies on the progress report giving a total whenever it gives a percent.
+                UpdateProgressPercent = percent;
                 UpdateProgressLabel =
-                    $"{nonNullablePercent} % · {FormatMegabytes(update.BytesReceived)} / {FormatMegabytes(update.TotalBytes!.Value)}";
+                    $"{percent} % · {FormatMegabytes(update.BytesReceived)} / {FormatMegabytes(update.TotalBytes!.Value)}";
                 UpdateStatus =
-                    $"{update.Message}: {nonNullablePercent}% " +
+                    $"{update.Message}: {percent}% " +
                     $"({FormatMegabytes(update.BytesReceived)} / {FormatMegabytes(update.TotalBytes.Value)})";
             }
             else

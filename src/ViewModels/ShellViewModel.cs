@@ -49,7 +49,7 @@ public sealed class ShellViewModel : ObservableObject, IDisposable
     private string _autoRefreshStatus = "AUTO · BEREIT";
     private string _autoRefreshDetail = "Automatische Aktualisierung wird vorbereitet";
     private string _autoRefreshColor = "#42D77D";
-    private string _versionStatus = "Windows Client 1.20.2 · API wird geprüft";
+    private string _versionStatus = $"Windows Client {AppInfo.CurrentVersion} · API wird geprüft";
 
     public ObservableCollection<CompanySummary> Companies { get; } = [];
     public ShellViewModel(
@@ -124,13 +124,13 @@ public sealed class ShellViewModel : ObservableObject, IDisposable
             new("community", "Community", "\uE716", ItemsFor("events", "career", "news", "notifications"), expandedGroupKeys.Contains("community"), OnNavigationGroupExpansionChanged),
             new("administration", "Verwaltung", "\uE713", ItemsFor("diagnostics", "audit", "settings"), expandedGroupKeys.Contains("administration"), OnNavigationGroupExpansionChanged)
         ];
-        var navigationItems = NavigationGroups.SelectMany(group => group.Items).Select(item => item.Key).ToArray();
+        var navigationKeys = NavigationGroups.SelectMany(group => group.Items).Select(item => item.Key).ToArray();
         // Every navigation key must appear in exactly one group; a missing key makes the count
         // differ, and a key listed in two groups makes the distinct count fall short, so startup
         // fails instead of silently hiding or duplicating a page.
         if (
-            navigationItems.Length != Navigation.Count ||
-            navigationItems.Distinct(StringComparer.Ordinal).Count() != Navigation.Count)
+            navigationKeys.Length != Navigation.Count ||
+            navigationKeys.Distinct(StringComparer.Ordinal).Count() != Navigation.Count)
         {
             throw new InvalidOperationException("Die kategorisierte Navigation enthält nicht alle Ziele genau einmal.");
         }
@@ -779,8 +779,7 @@ public sealed class ShellViewModel : ObservableObject, IDisposable
         try
         {
             GameStatus = _games.Detect()?.Name ?? "Kein Spiel";
-            var count = await _outbox.CountAsync();
-            PendingEvents = count;
+            PendingEvents = await _outbox.CountAsync();
         }
         catch
         {
@@ -1122,11 +1121,11 @@ public sealed class ShellViewModel : ObservableObject, IDisposable
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
             var version = await _updates.GetApiCompatibilityAsync(timeout.Token);
-            VersionStatus = $"Windows Client 1.20.2 · API {version.ApiVersion}";
+            VersionStatus = $"Windows Client {AppInfo.CurrentVersion} · API {version.ApiVersion}";
         }
         catch
         {
-            VersionStatus = "Windows Client 1.20.2 · API nicht erkannt";
+            VersionStatus = $"Windows Client {AppInfo.CurrentVersion} · API nicht erkannt";
         }
     }
 
