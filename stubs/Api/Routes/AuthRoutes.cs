@@ -10,7 +10,7 @@ public static class AuthRoutes
     private static readonly TimeSpan AccessLifetime = TimeSpan.FromMinutes(15);
     private static readonly Dictionary<string, Session> Sessions = new();
     // An access token stays valid after a later refresh until it expires, because the client
-    // retries each request with the token of its own refresh (api-routes.md section 4).
+    // retries each request with the token of its own refresh.
     private static readonly Dictionary<string, (string SessionId, DateTimeOffset Expires)> AccessTokens = new();
 
     public static string? UserIdOf(string accessToken) =>
