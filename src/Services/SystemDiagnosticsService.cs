@@ -461,13 +461,3 @@ public sealed class SystemDiagnosticsService
         WriteIndented = true
     };
 }
-
-public sealed class TelemetrySnapshotChangedEventArgs : EventArgs
-{
-    public TelemetrySnapshotChangedEventArgs(ScsTelemetrySnapshot snapshot)
-    {
-        Snapshot = snapshot;
-    }
-
-    public ScsTelemetrySnapshot Snapshot { get; }
-}

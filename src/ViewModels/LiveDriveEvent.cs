@@ -3,9 +3,8 @@ using System;
 namespace Pelretia.Telemetry.ViewModels;
 
 /// <summary>
-/// One live-drive event as shown in a dispatch tile's scrolling event feed — a glyph, a
-/// title, and an optional detail line (timestamp, receipt / file hash, or a nominal
-/// confirmation).
+/// One event in the Live page's feed of recent drive events: a glyph, a title and a detail line
+/// (route, cost, or what the event counts toward).
 /// </summary>
 public sealed record LiveDriveEvent(string Glyph, string Title, string Detail, DateTimeOffset OccurredAt)
 {
